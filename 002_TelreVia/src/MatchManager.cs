@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TelreVia.Ship.Logic.Policy;
 using TelreVia.Ship;
-using TelreVia.Ship.Controller;
+using TelreVia.Planet;
 
 namespace TelreVia
 {
@@ -94,6 +94,34 @@ namespace TelreVia
             public bool NonDroneKilledByEnemyAttack { get; private set; }
             public string MatchID { get; }
             public bool DebugMoveMode { get; private set; }
+
+            /// <summary>
+            /// The position maps are kept as given, so the caller's later additions show up here.
+            /// The game phase is set from the board by InitializeGamePhaseFromBoard once it is filled.
+            /// </summary>
+            public MatchManager(
+                string matchId,
+                Faction startingFaction,
+                Dictionary<Vector2Int, ILogicSector> gridMap,
+                Dictionary<Vector2Int, ILogicSector> shipPositionsRed,
+                Dictionary<Vector2Int, ILogicSector> shipPositionsBlue,
+                Dictionary<Vector2Int, ILogicSector> celestialBodyPositions,
+                IReadOnlyDictionary<ShipType, ShipData> shipDataByType)
+            {
+                MatchID = matchId;
+                GridMap = gridMap;
+                ShipPositionsRed = shipPositionsRed;
+                ShipPositionsBlue = shipPositionsBlue;
+                CelestialBodyPositions = celestialBodyPositions;
+                _shipDataByType = shipDataByType;
+                CurrentTurnFaction = startingFaction;
+                OpposeTurnFaction = startingFaction == Faction.Red ? Faction.Blue : Faction.Red;
+                _winMatchManager = new WinMatchManager(this);
+                _formationManager = new FormationManager(gridMap, DebugLog);
+                _formationCommitApplier = new FormationCommitApplier(new FormationBoardServices(this));
+                _hazardStayTracker = new HazardStayTracker();
+                _endgameEvaluator = new EndgameEvaluator();
+            }
             public void InitializeGamePhaseFromBoard()
             {
                 CurrentGamePhase = AgentHardRules.GetGamePhase(GridMap, NonDroneKilledByEnemyAttack);
@@ -578,7 +606,7 @@ namespace TelreVia
                     _selectedShip,
                     _selectedMovementTarget,
                     _selectedMovementTarget,
-                    remoteAttack: false);
+                    isRemoteAttack: false);
                 SyncFormationContext();
                 // The formation plan is built while every member still sits on its source sector,
                 // since applying it afterwards moves those ships.
@@ -741,7 +769,7 @@ namespace TelreVia
                     return new MatchCommitResult(TargetCommitKind.None);
                 }
 
-                ChangeState(remoteAttack ? MatchInteractionState.RemoteAttacking : MatchInteractionState.Attacking, "Attacco in corso.");
+                ChangeState(remoteAttack ? MatchInteractionState.RemoteAttacking : MatchInteractionState.MeleeAttacking, "Attacco in corso.");
                 // Coordinates, type and factions are copied now because the leader's and the
                 // target's sectors are rewritten while the attack is resolved.
                 var attackingSectorBeforeCommit = _selectedShip;
@@ -861,11 +889,11 @@ namespace TelreVia
                     ResolvePresentationSecondarySector(attackResolution.SecondarySector),
                     clearedSectors.Count > 0 ? clearedSectors : null,
                     flippedSector is { Count: > 0 } ? flippedSector : null,
-                    isAttackerAdvanced: attackerMovedIntoTarget,
+                    attackerAdvanced: attackerMovedIntoTarget,
                     promotionSector: promoOnLeaderDestination,
                     promotedShipType: promotedShipType,
                     shipTransfers: shipTransfers.Count > 0 ? shipTransfers : null,
-                    celestialFormationTransfers: celestialTransfers.Count > 0 ? celestialTransfers : null,
+                    celestialBodyTransfers: celestialTransfers.Count > 0 ? celestialTransfers : null,
                     additionalPromotionSectors: additionalPromoSectors);
                 RaiseMatchCommitted(presentationCapture, cr);
                 return cr;
@@ -1368,7 +1396,7 @@ namespace TelreVia
                     motherSector,
                     motherSector,
                     motherSector,
-                    remoteAttack: false);
+                    isRemoteAttack: false);
                 motherSector.SetShipState(ShipType.None, Faction.None);
                 RemoveShipFromDictionaries(motherSector.AxialCoords, defendingFaction);
                 var clearedInCheckmate = new List<ILogicSector> { motherSector };
@@ -1506,7 +1534,7 @@ namespace TelreVia
             private static string DescribeVictory(VictoryReason reason)
                 => reason switch
                 {
-                    VictoryReason.MotherDestroyed => "Mother distrutta in combattimento",
+                    VictoryReason.MotherDestroyedInCombat => "Mother distrutta in combattimento",
                     VictoryReason.MotherCheckmate => "scacco matto — Mother autodistrutta",
                     _ => reason.ToString()
                 };

@@ -445,7 +445,7 @@ namespace TelreVia
 			if (context.Result.IsMotherCheckmate)
 			{
 				Faction winner = context.PgnActorFaction;
-				if (winner != Faction.Unknown && _setup.IsAi(winner))
+				if (winner != Faction.None && _setup.IsAi(winner))
 				{
 					ShowPlayerReaction(winner, context);
 				}
@@ -454,7 +454,7 @@ namespace TelreVia
 			}
 
 			Faction actor = context.PgnActorFaction;
-			if (actor == Faction.Unknown || _setup.IsAi(actor))
+			if (actor == Faction.None || _setup.IsAi(actor))
 			{
 				return;
 			}

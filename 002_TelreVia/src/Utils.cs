@@ -26,7 +26,7 @@ public static class Utils
      /// Prefers the given reference. Otherwise it takes MatchLogic from the first GridGenerator
      /// found, and that value may itself be null.
      /// </summary>
-     public static MatchManager ResolveMatchManager(MatchManager localMatchManager)
+     public static MatchManager ResolveMatchManager(MatchManager localMatchManager = null)
     {
         if (localMatchManager != null) return localMatchManager;
 
@@ -36,7 +36,7 @@ public static class Utils
         return null;
     }
 
-    public static UIGameManager ResolveUIGameManager(UIGameManager localUIGameManager)
+    public static UIGameManager ResolveUIGameManager(UIGameManager localUIGameManager = null)
     {
         if (localUIGameManager != null) return localUIGameManager;
 
@@ -45,7 +45,7 @@ public static class Utils
     }
 
 
-    public static GameManager ResolveGameManager(GameManager gameManager)
+    public static GameManager ResolveGameManager(GameManager gameManager = null)
     {
         if (gameManager == null)
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using TelreVia.Logic;
 using TelreVia.Sector;
+using TelreVia.Ship;
 
 using UnityEngine;
 
@@ -81,7 +82,7 @@ namespace TelreVia.Grid
                 // Only SectorPrefab sectors that hold a ship and are flagged as exposed get the
                 // overlay.
                 if (sector is not SectorPrefab sectorPrefab
-                    || sector.ShipInSector == SectorContent.None
+                    || sector.ShipInSector == ShipType.None
                     || !sector.IsExposedToImmediateCounterattack)
                 {
                     continue;

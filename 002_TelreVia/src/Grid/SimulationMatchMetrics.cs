@@ -254,7 +254,7 @@ namespace TelreVia.Grid
                 // counted here. A combat kill is counted through the attack path instead.
                 IncrementDestroyed(ShipType.Mother);
             }
-            else if (reason.Value == VictoryReason.MotherDestroyed)
+            else if (reason.Value == VictoryReason.MotherDestroyedInCombat)
             {
                 MotherCombatKillCount = 1;
                 MotherKillerShipType = LastCommittedAttackerType;

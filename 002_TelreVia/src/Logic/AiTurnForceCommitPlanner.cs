@@ -254,7 +254,7 @@ namespace TelreVia.Logic
                             allyExposureBefore: allyExposureBefore,
                             ownPositions: ownPositions,
                             inOpeningPhase: openingPhase,
-                            applySoft2T: withSoft2T);
+                            applyTwoTurnLookahead: withSoft2T);
 
                         if (attemptCache)
                             softScoreCache?.Store(shipCoords, dest.AxialCoords, s);

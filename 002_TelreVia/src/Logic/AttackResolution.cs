@@ -35,7 +35,7 @@ namespace TelreVia.Logic
         private readonly bool _destroysAttacker;
 
         public bool HasDestroyedShip => DestroyedShip.HasValue;
-        public bool IsValid => Outcome != AttackOutcomeKind.Invalid;
+        public bool IsValid => Outcome != AttackOutcomeKind.None;
         /// <summary>
         /// This includes shield knockback, where no ship is destroyed and the defender is only
         /// pushed away.
@@ -117,8 +117,8 @@ namespace TelreVia.Logic
         {
             return new AttackResolution(
                 remoteAttack
-                    ? AttackOutcomeKind.MotherSurvivedRemoteAttack
-                    : AttackOutcomeKind.MotherSurvivedMeleeAttack,
+                    ? AttackOutcomeKind.SurvivedNoKnockback
+                    : AttackOutcomeKind.MotherCounterAttack,
                 target);
         }
 
@@ -148,7 +148,7 @@ namespace TelreVia.Logic
         }
 
         /// <summary>
-        /// Outcomes without a case here, such as the Mother survived outcomes, map to None.
+        /// Outcomes without a case here map to None.
         /// </summary>
         public TargetCommitKind ToTargetCommitKind()
         {

@@ -45,9 +45,9 @@ namespace TelreVia.Logic
             IReadOnlyDictionary<Vector2Int, ILogicSector> enemyShips,
             Func<ILogicSector, int> getFormationAttackBonus)
         {
-            // Only a Survive result with a known Mother sector can lead to stalemate. A null
-            // result or any other state returns false.
-            if (motherCheck == null || motherCheck.State != MotherCheckState.Survive ||
+            // Only a None result (the Mother lives with no lethal threat) with a known Mother
+            // sector can lead to stalemate. A null result or any other state returns false.
+            if (motherCheck == null || motherCheck.State != MotherCheckState.None ||
                 motherCheck.MotherSector == null)
                 return false;
 

@@ -277,7 +277,7 @@ namespace TelreVia.Logic
                 memberMove.SourceSector,
                 memberMove.DestinationSector,
                 _board.GridMap,
-                allowFleetLeader: false,
+                remoteAttack: false,
                 attackModifier: attackModifier);
 
             if (!attackResolution.IsValid)
@@ -298,7 +298,7 @@ namespace TelreVia.Logic
                 return;
             }
 
-            _board.ApplyAttackDictionaryEffects(attackResolution, targetSectorCoords, targetFaction, clearedShipSectors, attackerSectorOverride: memberMove.DestinationSector);
+            _board.ApplyAttackDictionaryEffects(attackResolution, targetSectorCoords, targetFaction, clearedShipSectors, shipTransfers, knockbackTransferSource: memberMove.DestinationSector);
 
             // On collateral destruction the attacker stays on its source square, so the action is
             // recorded on the source data and the ship does not move.

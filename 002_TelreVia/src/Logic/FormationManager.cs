@@ -120,6 +120,19 @@ namespace TelreVia.Logic
             public IReadOnlyList<FormationMemberMove> DestroyedMembers { get; }
             public IReadOnlyList<FormationCelestialMove> CelestialMoves { get; }
             public bool IsMotherFormation { get; }
+
+            public FormationMovementPlan(
+                IReadOnlyList<FormationMemberMove> survivingMembers,
+                IReadOnlyList<FormationMemberMove> destroyedMembers,
+                IReadOnlyList<FormationCelestialMove> celestialMoves,
+                bool isMotherFormation)
+            {
+                SurvivingMembers = survivingMembers;
+                DestroyedMembers = destroyedMembers;
+                CelestialMoves = celestialMoves;
+                IsMotherFormation = isMotherFormation;
+            }
+
             /// <summary>
             /// Null lists count as empty. The preview with a null leader builds a plan with a null
             /// list.

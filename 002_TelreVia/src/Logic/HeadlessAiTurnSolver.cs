@@ -1498,7 +1498,7 @@ namespace TelreVia.Logic
             actionLog.ApplyPostCommitBoardEval(
                 ref statsSuffix,
                 match?.GridMap,
-                match != null ? match.CurrentGamePhase : AiGamePhase.Midgame);
+                match != null ? match.CurrentGamePhase : AiGamePhase.Middlegame);
             var label = FormatSelectionDiagLine(
                 turnIndex,
                 faction,
@@ -1924,7 +1924,7 @@ namespace TelreVia.Logic
             // touched. The method returns right after it. No match, an empty list, tier `None`, or
             // a missing first step leaves every candidate unchanged.
             if (candidates == null || candidates.Count == 0) return;
-            if (escortDetect.Level == EscortMinimaxKiller.EscortTier.None || !escortDetect.FirstStep.HasValue) return;
+            if (escortDetect.Level == EscortDetectLevel.None || !escortDetect.FirstStep.HasValue) return;
 
             var actorCoords = escortDetect.FirstStep.ActorCoords;
             // The candidate's score is folded to a local part before the escort tier is applied.

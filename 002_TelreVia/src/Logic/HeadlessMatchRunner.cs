@@ -146,7 +146,7 @@ namespace TelreVia.Logic
 
             // Committed clicks split into move or attack by IsMovement. Any click that is neither
             // rejected nor committed is reported as Selected.
-            MatchCommitResult result = Match.ResolveClickOnSector(sector, animate: false, remoteAttack, applyTurnEnd: false);
+            MatchCommitResult result = Match.ResolveClickOnSector(sector, singleSelectionMode: true, remoteAttack);
             if (result.IsRejected)
             {
                 return HeadlessClickResult.Rejected;

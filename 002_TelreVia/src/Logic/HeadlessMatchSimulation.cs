@@ -180,7 +180,7 @@ namespace TelreVia.Logic
                             LocalDate = DateTime.Now,
                             Utc = DateTime.UtcNow,
                         },
-                        archiveCaptureId: seedOffset + 1);
+                        gameIndex1Based: seedOffset + 1);
                     pgnPath = pgnRecorder.ArchivePath;
                 }
 

@@ -73,9 +73,9 @@ namespace TelreVia.Logic
             List<ILogicSector> a = geo.a;
 
             MovementRules.FillReachableAndAttackable(sector, gridMap, r, a);
-            // GeometryOnly skips every mothership filter and returns the raw reachable and
+            // RawGeometry skips every mothership filter and returns the raw reachable and
             // attackable sectors.
-            if (mode == LegalMoveFilterMode.GeometryOnly)
+            if (mode == LegalMoveFilterMode.RawGeometry)
             {
                 reachableOut.AddRange(r);
                 attackableOut.AddRange(a);

@@ -42,7 +42,7 @@ namespace TelreVia.Logic
         /// </summary>
         public static void MarkAfterAttack(ILogicSector sector, Faction ownerFaction, int clearSkips = 0)
         {
-            if (sector == null || ownerFaction == Faction.Neutral)
+            if (sector == null || ownerFaction == Faction.None)
                 return;
 
             if (sector.ShipInSector == ShipType.None
@@ -125,7 +125,7 @@ namespace TelreVia.Logic
         public static void ClearForFaction(System.Collections.Generic.IEnumerable<ILogicSector> sectors, Faction faction)
         {
             // Neutral is never processed, and sectors of other factions are left unchanged.
-            if (faction == Faction.Neutral || sectors == null)
+            if (faction == Faction.None || sectors == null)
                 return;
 
             foreach (ILogicSector sector in sectors)

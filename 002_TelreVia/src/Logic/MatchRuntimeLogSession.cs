@@ -219,7 +219,7 @@ namespace TelreVia.Logic
             ActionLogSession.ApplyPostCommitBoardEval(
                 ref decisionContext,
                 _match?.GridMap,
-                _match != null ? _match.CurrentGamePhase : AiGamePhase.Midgame);
+                _match != null ? _match.CurrentGamePhase : AiGamePhase.Middlegame);
 
             // Writes e.g. "Turno 4: Red <body><suffix>". Every logged commit advances TurnIndex by
             // one.

@@ -235,7 +235,7 @@ namespace TelreVia.Logic
                             if (!IsMotherSafeAfterSimulation(motherSector, defendingFaction, simulationGrid))
                                 continue;
 
-                            defenseMoves.Add(new CheckDefenseMove(allySector, threat, isAttackMove: true));
+                            defenseMoves.Add(new CheckDefenseMove(allySector, threat, isAttack: true));
                             break;
                         }
                     }
@@ -252,7 +252,7 @@ namespace TelreVia.Logic
                     if (!IsMotherSafeAfterSimulation(motherSector, defendingFaction, simulationGrid))
                         continue;
 
-                    defenseMoves.Add(new CheckDefenseMove(allySector, destination, isAttackMove: false));
+                    defenseMoves.Add(new CheckDefenseMove(allySector, destination, isAttack: false));
                 }
             }
 

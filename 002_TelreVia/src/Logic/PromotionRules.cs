@@ -54,7 +54,7 @@ namespace TelreVia.Logic
         public static int GetEnemyPromotionRankY(Faction faction, IReadOnlyDictionary<Vector2Int, ILogicSector> gridMap)
         {
             int boardRank = GetBoardBackRank(gridMap);
-            if (boardRank <= 0 || faction == Faction.Neutral)
+            if (boardRank <= 0 || faction == Faction.None)
                 return 0;
             if (faction == Faction.Red)
                 return boardRank;
@@ -72,7 +72,7 @@ namespace TelreVia.Logic
         public static int GetPromotionDistance(Vector2Int coords, Faction faction, IReadOnlyDictionary<Vector2Int, ILogicSector> gridMap)
         {
             int rankY = GetEnemyPromotionRankY(faction, gridMap);
-            if (rankY == 0 || faction == Faction.Neutral)
+            if (rankY == 0 || faction == Faction.None)
                 return int.MaxValue;
 
             // Example: Red with rankY 7 at y 4 is 3 steps away, and Blue with rankY -7 at y -4 is
@@ -89,7 +89,7 @@ namespace TelreVia.Logic
         {
             if (destinationSector == null
                 || arrivingShipType != ShipType.Drone
-                || arrivingFaction == Faction.Neutral)
+                || arrivingFaction == Faction.None)
                 return false;
             return IsEnemyBackRank(destinationSector.AxialCoords, arrivingFaction, gridMap);
         }
@@ -114,7 +114,7 @@ namespace TelreVia.Logic
         {
             if (shipOnGrid == null
                 || shipOnGrid.ShipInSector != ShipType.Drone
-                || shipOnGrid.ShipFaction == Faction.Neutral
+                || shipOnGrid.ShipFaction == Faction.None
                 || !WouldPromoteDrone(shipOnGrid, shipOnGrid.ShipInSector, shipOnGrid.ShipFaction, gridMap))
             {
                 return false;

@@ -56,9 +56,9 @@ namespace TelreVia.Logic
                 isAttack,
                 context.PgnTargetShipType,
                 result,
-                isFormationMove: IsFormationCommit(result),
-                voidTriggered: voidTriggered,
-                checkmate: checkmate);
+                isFormation: IsFormationCommit(result),
+                opponentInCheckAfter: voidTriggered,
+                mateOrMotherDestroyedByPly: checkmate);
 
             return true;
         }
@@ -66,7 +66,7 @@ namespace TelreVia.Logic
         /// <summary>Primary + follower hop melee → one <c>x|</c> token.</summary>
         public static bool IsFormationCommit(MatchCommitResult result)
         {
-            // A null or empty transfer list is never a formation. Any single PrimaryLocomotion or
+            // A null or empty transfer list is never a formation. Any single FormationMove or
             // FollowerMeleeOnArrival transfer makes it one.
             if (result.ShipTransfers == null || result.ShipTransfers.Count == 0)
             {
@@ -76,7 +76,7 @@ namespace TelreVia.Logic
             for (int i = 0; i < result.ShipTransfers.Count; i++)
             {
                 ShipTransferKind kind = result.ShipTransfers[i].Kind;
-                if (kind == ShipTransferKind.PrimaryLocomotion
+                if (kind == ShipTransferKind.FormationMove
                     || kind == ShipTransferKind.FollowerMeleeOnArrival)
                 {
                     return true;

@@ -274,6 +274,9 @@ namespace TelreVia.Logic
         public readonly ShipType PromotedType;
         public readonly TelreViaPgnPlyFlags Flags;
 
+        /// <summary>The step of the ply, To - From.</summary>
+        public Vector2Int Delta => To - From;
+
         public TelreViaPgnPly(
             int number,
             ShipType actorType,

@@ -125,7 +125,7 @@ namespace TelreVia.Logic
             string reasonText = reason switch
             {
                 VictoryReason.MotherCheckmate => $"scacco matto — Mother {destroyedFaction} autodistrutta",
-                VictoryReason.MotherDestroyed => $"Mother {destroyedFaction} distrutta in combattimento",
+                VictoryReason.MotherDestroyedInCombat => $"Mother {destroyedFaction} distrutta in combattimento",
                 _ => reason.ToString()
             };
             if (!SuppressOutcomeLogs)
@@ -199,8 +199,7 @@ namespace TelreVia.Logic
             // itself does nothing.
             uiGameManager.BeginMatchEndPresentation(
                 resolvedMatch,
-                FreezeSceneIfEnabled,
-                freezeImmediately: !SuppressSceneTimeFreeze);
+                FreezeSceneIfEnabled);
             return true;
         }
 

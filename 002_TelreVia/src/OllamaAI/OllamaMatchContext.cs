@@ -105,8 +105,8 @@ namespace TelreVia.OllamaAI
             int boardEval = BoardPositionEvaluator.Evaluate(
                 match.GridMap,
                 faction,
-                evalContext: default,
-                gamePhaseOverride: match.CurrentGamePhase);
+                context: default,
+                gamePhase: match.CurrentGamePhase);
 
             string ownFleetLine = FormatFleetLine(own, faction);
             string enemyFleetLine = FormatFleetLine(enemyShips, enemy);
@@ -141,7 +141,7 @@ namespace TelreVia.OllamaAI
             int count = 0;
             foreach (ILogicSector sector in ships.Values)
             {
-                if (sector != null && sector.ShipInSector != ShipType.NotAssigned
+                if (sector != null && sector.ShipInSector != ShipType.None
                     && sector.ShipFaction == faction)
                     count++;
             }
@@ -162,7 +162,7 @@ namespace TelreVia.OllamaAI
 
             foreach (ILogicSector sector in ships.Values)
             {
-                if (sector == null || sector.ShipInSector == ShipType.NotAssigned
+                if (sector == null || sector.ShipInSector == ShipType.None
                     || sector.ShipFaction != faction)
                     continue;
                 if (match.MustMoveThisTurnOrBeDestroyed(sector))
@@ -185,7 +185,7 @@ namespace TelreVia.OllamaAI
             foreach (KeyValuePair<Vector2Int, ILogicSector> kv in ships)
             {
                 ILogicSector sector = kv.Value;
-                if (sector == null || sector.ShipInSector == ShipType.NotAssigned
+                if (sector == null || sector.ShipInSector == ShipType.None
                     || sector.ShipFaction != faction)
                     continue;
                 rows.Add((kv.Key, sector.ShipInSector));

@@ -383,7 +383,7 @@ namespace TelreVia.OllamaAI
 
             _match.ClearSelection();
 
-            MatchCommitResult selectResult = _match.HandleSectorClick(action.Source, suppressPresentation: true);
+            MatchCommitResult selectResult = _match.HandleSectorClick(action.Source, singleSelectionMode: true, isMeleeAttack: false);
             if (selectResult.IsRejected)
             {
                 _match.ClearSelection();
@@ -393,20 +393,20 @@ namespace TelreVia.OllamaAI
             bool preferMelee = action.IsAttack && action.PreferMelee;
             MatchCommitResult cmd = _match.HandleSectorClick(
                 action.Target,
-                suppressPresentation: true,
-                useMeleeInsteadOfGunIfBothAvailable: preferMelee);
+                singleSelectionMode: true,
+                isMeleeAttack: preferMelee);
 
             // An attack that fails with one weapon choice is retried once with the other. The
             // source is reselected and the target clicked with the preference flipped.
             if (!cmd.IsCommitted && action.IsAttack)
             {
                 _match.ClearSelection();
-                selectResult = _match.HandleSectorClick(action.Source, suppressPresentation: true);
+                selectResult = _match.HandleSectorClick(action.Source, singleSelectionMode: true, isMeleeAttack: false);
                 if (!selectResult.IsRejected)
                     cmd = _match.HandleSectorClick(
                         action.Target,
-                        suppressPresentation: true,
-                        useMeleeInsteadOfGunIfBothAvailable: !preferMelee);
+                        singleSelectionMode: true,
+                        isMeleeAttack: !preferMelee);
             }
 
             // Selection is cleared on failure, so a leftover selection cannot affect the

@@ -106,11 +106,11 @@ namespace TelreVia.OllamaAI
                     match.ShipPositionsBlue,
                     match.CelestialBodyPositions,
                     null,
-                    mustResolveHazard: mustMove,
-                    isMotherCheckActive: match.IsMotherCheckActive,
-                    motherInCheck: match.MotherCheck,
-                    formationMeleeAttackBonus: formationMeleeAttackBonus,
-                    simulationMode: true);
+                    isSurvivalCritical: mustMove,
+                    isResolvingMotherCheck: match.IsMotherCheckActive,
+                    motherCheckForCommitFilter: match.MotherCheck,
+                    formationAttackBonusForCommitFilter: formationMeleeAttackBonus,
+                    applyCommitLegalityFilters: true);
 
                 List<ILogicSector> reachable = agent.ReachableSectors;
                 List<ILogicSector> attackable = agent.AttackableSectors;

@@ -359,7 +359,7 @@ namespace TelreVia.Sector
         }
 
         /// <summary>
-        /// Queues only MoveShipToEmpty transfers whose source still has a visual and whose sectors
+        /// Queues only FormationMove transfers whose source still has a visual and whose sectors
         /// are not in the cleared set.
         /// </summary>
         private static List<(SectorPrefab sourceSector, SectorPrefab destinationSector, GameObject visual)>
@@ -371,7 +371,7 @@ namespace TelreVia.Sector
 
             foreach (var transfer in commitResult.ShipTransfers)
             {
-                if (transfer.Kind != ShipTransferKind.MoveShipToEmpty)
+                if (transfer.Kind != ShipTransferKind.FormationMove)
                     continue;
 
                 if (transfer.SourceSector is not SectorPrefab sourceSector)

@@ -155,7 +155,7 @@ namespace TelreVia.Sector
                 return;
 
             bool isOccupied = _sector.ShipInSector != Ship.ShipType.None;
-            bool hasCelestialBody = _sector.CelestialBodyInSector != CelestialBody.None;
+            bool hasCelestialBody = _sector.CelestialBodyInSector != CelestialBodyType.None;
             bool isSelectedEmpty = IsSelected && !isOccupied && !hasCelestialBody;
             bool isHoveredEmpty = !IsSelected && SectorState == SectorStateView.Hovered && !isOccupied && !hasCelestialBody;
 

@@ -99,9 +99,9 @@ namespace TelreVia.UI
 
                 // Three localized lines for the parsed parts, followed by the caller's free text.
                 SectorDescription.text =
-                    GameGridLocalizationManager.Text("panel_coord_radius", components.ringLabel) + "\n" +
-                    GameGridLocalizationManager.Text("panel_coord_direction", components.sectorLabel) + "\n" +
-                    GameGridLocalizationManager.Text("panel_coord_index", components.cellLabel) + "\n" +
+                    GameGridLocalizationManager.Text("panel_coord_radius", components.radial) + "\n" +
+                    GameGridLocalizationManager.Text("panel_coord_direction", components.direction) + "\n" +
+                    GameGridLocalizationManager.Text("panel_coord_index", components.indexToken) + "\n" +
                     newDescription;
             }
         }

@@ -268,7 +268,7 @@ namespace TelreVia.UI
         private static string DescribeVictoryForPanel(VictoryReason reason) =>
             reason switch
             {
-                VictoryReason.MotherDestroyed => T("panel_win_mother"),
+                VictoryReason.MotherDestroyedInCombat => T("panel_win_mother"),
                 VictoryReason.MotherCheckmate => T("panel_win_mate"),
                 _ => reason.ToString()
             };
@@ -340,9 +340,9 @@ namespace TelreVia.UI
 
                 // The base value uses a team bonus of 0 so the melee label can show the base+team
                 // split. The remote preview never receives a team bonus.
-                int basePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, teamBonus: 0);
-                int effectiveMeleePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, teamBonus: teamFormationBonus);
-                int effectiveRemotePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: true, teamBonus: 0);
+                int basePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, attackModifier: 0);
+                int effectiveMeleePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, attackModifier: teamFormationBonus);
+                int effectiveRemotePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: true, attackModifier: 0);
                 string attackLabel = teamFormationBonus > 0
                     ? FormatAttackLabel(basePreview, teamFormationBonus, effectiveMeleePreview, startShipData.maxAttack)
                     : effectiveMeleePreview.ToString();
@@ -365,7 +365,7 @@ namespace TelreVia.UI
                 };
                 if (potentialFormationBonus > 0)
                 {
-                    int potentialMelee = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, teamBonus: potentialFormationBonus);
+                    int potentialMelee = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, attackModifier: potentialFormationBonus);
                     descriptionLines.Add(T("panel_team_atk_form", FormatAttackLabel(basePreview, potentialFormationBonus, potentialMelee, startShipData.maxAttack)));
                 }
                 AppendCompactDefenseExtras(descriptionLines, currentSector, startShipData, gridMap, isFormationModeActive, formationMembers);
@@ -516,7 +516,7 @@ namespace TelreVia.UI
             for (int i = 0; i < formationMembers.Count; i++)
             {
                 TelreVia.Logic.ILogicSector member = formationMembers[i];
-                if (member == null || member.ShipInSector == TelreVia.Ship.ShipType.Empty)
+                if (member == null || member.ShipInSector == TelreVia.Ship.ShipType.None)
                     continue;
                 if (member.ShipFaction != leader.ShipFaction)
                     continue;
@@ -616,7 +616,7 @@ namespace TelreVia.UI
                 for (int i = 0; i < formationMembers.Count; i++)
                 {
                     TelreVia.Logic.ILogicSector member = formationMembers[i];
-                    if (member == null || member.ShipInSector == TelreVia.Ship.ShipType.Empty)
+                    if (member == null || member.ShipInSector == TelreVia.Ship.ShipType.None)
                         continue;
                     if (member.ShipFaction != currentSector.ShipFaction)
                         continue;
@@ -632,7 +632,7 @@ namespace TelreVia.UI
             {
                 if (!gridMap.TryGetValue(currentSector.AxialCoords + AxialNeighbors[i], out TelreVia.Logic.ILogicSector neighbor))
                     continue;
-                if (neighbor == null || neighbor.ShipInSector == TelreVia.Ship.ShipType.Empty)
+                if (neighbor == null || neighbor.ShipInSector == TelreVia.Ship.ShipType.None)
                     continue;
                 if (neighbor.ShipFaction != currentSector.ShipFaction)
                     continue;

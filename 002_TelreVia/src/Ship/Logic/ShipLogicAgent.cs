@@ -341,8 +341,8 @@ namespace TelreVia.Ship.Logic
                 motherCheckForCommitFilter,
                 formationAttackBonusForCommitFilter,
                 applyCommitLegalityFilters
-                    ? LegalMoveFilterMode.Commit
-                    : LegalMoveFilterMode.Candidates,
+                    ? LegalMoveFilterMode.ForCommit
+                    : LegalMoveFilterMode.RawGeometry,
                 out _reachable,
                 out _attackable);
             

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TelreVia.Core;
 using TelreVia.Grid;
 using TelreVia.Logic;
 using TelreVia.Ship.Logic.Lookahead;

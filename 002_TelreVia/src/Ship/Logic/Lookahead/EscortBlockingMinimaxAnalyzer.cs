@@ -71,6 +71,22 @@ namespace TelreVia.Ship.Logic.Lookahead
         public int NodesVisited { get; }
         public bool StoppedByBudget { get; }
         public IReadOnlyList<ExchangeLineStep> BestLine { get; }
+
+        public EscortMinimaxResult(
+            bool hasCertainEscortCaptureInPv,
+            int evaluation,
+            int depthReached,
+            int nodesVisited,
+            bool stoppedByBudget,
+            IReadOnlyList<ExchangeLineStep> bestLine)
+        {
+            HasCertainEscortCaptureInPv = hasCertainEscortCaptureInPv;
+            Evaluation = evaluation;
+            DepthReached = depthReached;
+            NodesVisited = nodesVisited;
+            StoppedByBudget = stoppedByBudget;
+            BestLine = bestLine;
+        }
     }
 
     public static class EscortBlockingMinimaxAnalyzer
@@ -596,7 +612,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                     sideToMove,
                     ownScratch,
                     foeScratch,
-                    allowedTypes: null,
+                    null,
                     0,
                     state.MoveFilterMode,
                     moveBuf,

@@ -8,23 +8,6 @@ using UnityEngine;
 
 namespace TelreVia.Ship.Logic.Lookahead
 {
-    /// <summary>
-    /// Query flags for <see cref="LocalObjectiveMinimaxAnalyzer"/>.
-    /// </summary>
-    [Flags]
-    public enum LocalObjectiveQuery
-    {
-        None = 0,
-        /// <summary>
-        /// Bit flags; combine with | to ask for several objectives in one query.
-        /// </summary>
-        MateLine = 1 << 0,
-        EscortEscape = 1 << 1,
-        EasySceneCaptureThreat = 1 << 2,
-        /// <summary>EscortEscape | MateLine | EasySceneCaptureThreat.</summary>
-        Any = EscortEscape | MateLine | EasySceneCaptureThreat
-    }
-
     public sealed class LocalObjectiveOptions
     {
         public Faction ActingFaction { get; set; }

@@ -12,5 +12,11 @@ namespace TelreVia.Ship.Logic.Lookahead
         CaptureThreat,
 
         Any,
+
+        /// <summary>The mate search's attacking side: a Mate query.</summary>
+        CanForceCheckmateNextTurn = Mate,
+
+        /// <summary>The mate search's defending side: any defence may break the mate.</summary>
+        CanBreakCheckmateThisTurn = Any,
     }
 }

@@ -19,6 +19,26 @@ namespace TelreVia.Ship.Logic.Lookahead
         public Faction MoverFaction { get; }
         public bool CapturedOrCombat { get; }
         public bool InvolvesFormation { get; }
+
+        public MateLineMoveDelta(
+            Vector2Int? from,
+            Vector2Int? to,
+            ShipType moverType,
+            Faction moverFaction,
+            bool capturedOrCombat,
+            ShipType moverTypeAfter,
+            bool involvesFormation)
+        {
+            From = from ?? default;
+            To = to ?? default;
+            HasFrom = from.HasValue;
+            HasTo = to.HasValue;
+            MoverType = moverType;
+            MoverFaction = moverFaction;
+            CapturedOrCombat = capturedOrCombat;
+            MoverTypeAfter = moverTypeAfter;
+            InvolvesFormation = involvesFormation;
+        }
     }
 
     /// <summary>勝ち筋の初手。</summary>

@@ -47,7 +47,7 @@ namespace TelreVia.Ship.Logic.Lookahead
 
             // Bad input returns an empty, non-forced result before any budget or grid work is
             // done.
-            if (gridMap == null || objectiveMother == null || actingFaction == Faction.Invalid)
+            if (gridMap == null || objectiveMother == null || actingFaction == Faction.None)
                 return new MinimaxMateResult(false, 0, 0, 0, false, Array.Empty<ExchangeLineStep>());
 
             // A deadline of 0 means no time limit; IsBudgetExhausted only checks the clock when

@@ -23,6 +23,22 @@ namespace TelreVia.Ship.Logic.Lookahead
 
         /// <summary>探索が時間・ノード数制限で打ち切られたか</summary>
         public bool StoppedByBudget { get; }
+
+        public MinimaxMateResult(
+            bool isForced,
+            int score,
+            int depthReached,
+            int nodesVisited,
+            bool stoppedByBudget,
+            IReadOnlyList<ExchangeLineStep> line)
+        {
+            CanForceMate = isForced;
+            Evaluation = score;
+            DepthReached = depthReached;
+            NodesVisited = nodesVisited;
+            StoppedByBudget = stoppedByBudget;
+            BestLine = line;
+        }
     }
 
     /// <summary>

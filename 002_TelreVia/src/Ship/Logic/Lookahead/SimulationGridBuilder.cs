@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using TelreVia.Grid;
 using TelreVia.Logic;
+using TelreVia.Planet;
 using UnityEngine;
 
 namespace TelreVia.Ship.Logic.Lookahead
@@ -118,7 +119,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                 ILogicSector sector = entry.Value;
                 if (sector == null
                     || sector.ShipFaction != faction
-                    || sector.ShipInSector == CellInSectorType.None)
+                    || sector.ShipInSector == ShipType.None)
                 {
                     continue;
                 }
@@ -292,7 +293,7 @@ namespace TelreVia.Ship.Logic.Lookahead
 
             if (!simulationGrid.TryGetValue(survivorSource.AxialCoords, out ILogicSector survivorOnGrid)
                 || survivorOnGrid == null
-                || survivorOnGrid.ShipInSector == CellInSectorType.None)
+                || survivorOnGrid.ShipInSector == ShipType.None)
             {
                 return;
             }
@@ -367,7 +368,7 @@ namespace TelreVia.Ship.Logic.Lookahead
             {
                 ILogicSector sector = entry.Value;
                 if (sector == null
-                    || sector.ShipInSector == CellInSectorType.None
+                    || sector.ShipInSector == ShipType.None
                     || sector.ShipFaction != faction)
                 {
                     continue;
@@ -390,7 +391,7 @@ namespace TelreVia.Ship.Logic.Lookahead
             foreach (ILogicSector sector in gridMap.Values)
             {
                 if (sector != null
-                    && sector.ShipInSector != CellInSectorType.None
+                    && sector.ShipInSector != ShipType.None
                     && sector.ShipFaction == faction)
                 {
                     yield return sector;
@@ -465,14 +466,14 @@ namespace TelreVia.Ship.Logic.Lookahead
 
             sector.SetBonusMovement(source.BonusMovement);
 
-            if (source.ShipInSector != CellInSectorType.None)
+            if (source.ShipInSector != ShipType.None)
             {
                 sector.SetShipState(source.ShipInSector, source.ShipFaction);
                 if (source.GetShipData(out ShipData shipData))
                     sector.SetShipData(shipData);
             }
 
-            if (source.CelestialBodyInSector != CellInSectorType.None)
+            if (source.CelestialBodyInSector != CelestialBodyType.None)
             {
                 if (source.GetPlanetData(out var planetData))
                     sector.SetPlanetData(planetData);

@@ -129,7 +129,7 @@ namespace TelreVia.Ship.Logic.Policy
                     // Destinations rejected here still use up one of the eight probe slots, so a
                     // move ranked ninth is never tried, even when every earlier one was rejected.
                     if (AllyExposureAfterMoveGuard.ShouldRejectMoveDestinationUnlessMate(
-                            shipSector, dest, gridMap, enemyPositions, parameters, hyperCache, debugLog: null))
+                            shipSector, dest, gridMap, enemyPositions, parameters, hyperCache))
                     {
                         continue;
                     }
@@ -441,8 +441,7 @@ namespace TelreVia.Ship.Logic.Policy
                 target,
                 gridMap,
                 parameters,
-                formationAttackBonus: 0,
-                debugLog: null);
+                formationAttackBonus: 0);
 
             return bestResolution.IsValid
                 && SimulationGridBuilder.IsLethalAttackOutcomeForDefender(
@@ -491,8 +490,7 @@ namespace TelreVia.Ship.Logic.Policy
                             target,
                             gridMap,
                             parameters,
-                            formationAttackBonus: 0,
-                            debugLog: null);
+                            formationAttackBonus: 0);
 
                     if (!bestResolution.IsValid)
                     {
@@ -983,8 +981,7 @@ namespace TelreVia.Ship.Logic.Policy
                         gridMap,
                         enemyPositions,
                         parameters,
-                        progressHyperCache,
-                        debugLog: null))
+                        progressHyperCache))
                 {
                     continue;
                 }

@@ -6,7 +6,6 @@ using TelreVia.Logic;
 using TelreVia.Ship.Logic.Lookahead;
 using TelreVia.Ship.Logic.Defense;
 using TelreVia.Ship.Logic.Scoring;
-using TelreVia.Ship.Logic.Search;
 using TelreVia.Grid;
 
 namespace TelreVia.Ship.Logic.Policy

@@ -26,7 +26,7 @@ namespace TelreVia.Ship.Logic.Policy
         {
             if (gridMap == null || ownFaction == Faction.None) return EscortDetectResult.None;
             // Any own mate line, of whatever level, takes precedence over the escort analysis.
-            if (ownMateDetect.Level != LineDetectLevel.None) return EscortDetectResult.None;
+            if (ownMateDetect.Level != MateDetectLevel.None) return EscortDetectResult.None;
             if (!IsLoneEnemyMotherConversion(gridMap, ownFaction, out ILogicSector enemyMother) ||
                 enemyMother == null)
                 return EscortDetectResult.None;
@@ -363,7 +363,7 @@ namespace TelreVia.Ship.Logic.Policy
                 contestedSector.SectorTypeZone,
                 contestedSector.CoordinateScacchistica,
                 contestedSector.SurvivalTurnLimit,
-                isBaseMother: true,
+                canAttackOrAttaccabele: true,
                 isTeamSpawn: contestedSector.IsTeamSpawn);
             contestedHypothetical.SetShipState(ShipType.Drone, attackingFaction);
             contestedHypothetical.SetShipData(new ShipData

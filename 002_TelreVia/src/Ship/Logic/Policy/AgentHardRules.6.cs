@@ -250,7 +250,7 @@ namespace TelreVia.Ship.Logic.Policy
                 if (isRemote) continue;
                 if (!EnemyThreatLookahead.IsDecisiveKillOnPrimaryTarget(attack, allySector)) continue;
                 if (AttackScoring.IsMeleeCaptureDefended(
-                    enemy, allySector, gridMap, attack, resolutionIsRemote: false))
+                    enemy, allySector, gridMap, attack, remoteAttack: false))
                     continue;
 
                 return true;
@@ -280,7 +280,7 @@ namespace TelreVia.Ship.Logic.Policy
                 if (!isRemote) continue;
                 if (!EnemyThreatLookahead.IsDecisiveKillOnPrimaryTarget(attack, allySector)) continue;
                 if (AttackScoring.IsMeleeCaptureDefended(
-                    enemy, allySector, gridMap, attack, resolutionIsRemote: true))
+                    enemy, allySector, gridMap, attack, remoteAttack: true))
                     continue;
 
                 return true;
@@ -313,7 +313,7 @@ namespace TelreVia.Ship.Logic.Policy
                 if (!EnemyThreatLookahead.IsDecisiveKillOnPrimaryTarget(attack, allySector))
                     continue;
                 if (AttackScoring.IsMeleeCaptureDefended(
-                    enemy, allySector, gridMap, attack, resolutionIsRemote: isRemote))
+                    enemy, allySector, gridMap, attack, remoteAttack: isRemote))
                     continue;
 
                 int iv = GetBaseInternalValue(enemy);

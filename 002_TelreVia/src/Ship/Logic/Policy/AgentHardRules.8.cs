@@ -7,6 +7,7 @@ using TelreVia.Ship.Logic;
 using TelreVia.Ship.Logic.Defense;
 using TelreVia.Ship.Logic.Lookahead;
 using TelreVia.Ship.Logic.Scoring;
+using TelreVia.Planet;
 using UnityEngine;
 
 namespace TelreVia.Ship.Logic.Policy
@@ -545,7 +546,7 @@ namespace TelreVia.Ship.Logic.Policy
                     return true;
                 }
 
-                if (neighbor.CelestialBodyInSector != CelestialBodyType.CelestialNone)
+                if (neighbor.CelestialBodyInSector != CelestialBodyType.None)
                 {
                     return true;
                 }

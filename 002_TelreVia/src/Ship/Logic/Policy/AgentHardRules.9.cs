@@ -161,8 +161,8 @@ namespace TelreVia.Ship.Logic.Policy
                             false,
                             oscillationMemory,
                             out var alternateStringiMove,
-                            requireEscapeCutForStringi: ShouldRequireEscapeCutForStringi(shipSector, gridMap, true),
-                            isPrimaryMateExecutor: IsPrimaryMateExecutor(shipSector.ShipInSector))
+                            requireEscapeCut: ShouldRequireEscapeCutForStringi(shipSector, gridMap, true),
+                            rejectImmediateCapture: IsPrimaryMateExecutor(shipSector.ShipInSector))
                         && alternateStringiMove != null
                         && !alternateStringiMove.SurvivalTurnLimit)
                     {
@@ -205,8 +205,8 @@ namespace TelreVia.Ship.Logic.Policy
                     true,
                     oscillationMemory,
                     out var mateProgressMove,
-                    requireEscapeCutForStringi: false,
-                    isPrimaryMateExecutor: useCuttingStringiAttack))
+                    requireEscapeCut: false,
+                    rejectImmediateCapture: useCuttingStringiAttack))
                 {
                     // The move found here is returned either way. MayForceStringiMove only decides
                     // whether it is tagged as lone-mother conversion, whereas the forced and late
@@ -243,7 +243,7 @@ namespace TelreVia.Ship.Logic.Policy
                         parameters,
                         null,
                         out var droneApproach,
-                        requireRoomOutsideMotherLane: false) &&
+                        allowGeometricWithoutChannelGate: false) &&
                         !(opponentMateProgress && TryFindAntiMateAttack(
                             shipSector, validAttacks, gridMap, enemyPositions, parameters, formationAttackBonus, out _)))
                     {
@@ -301,7 +301,7 @@ namespace TelreVia.Ship.Logic.Policy
                         parameters,
                         null,
                         out _,
-                        requireRoomOutsideMotherLane: false))
+                        allowGeometricWithoutChannelGate: false))
                 {
                     if (TryFindAntiMateMove(
                         shipSector,
@@ -360,8 +360,8 @@ namespace TelreVia.Ship.Logic.Policy
                     forcedMoveFlag,
                     oscillationMemory,
                     out var forcedMateMove,
-                    requireEscapeCutForStringi: forcedRequireEscapeCut,
-                    isPrimaryMateExecutor: forcedPrimaryExecutor))
+                    requireEscapeCut: forcedRequireEscapeCut,
+                    rejectImmediateCapture: forcedPrimaryExecutor))
                 {
                     var forcedMoveTag = isLoneMotherHunter ? AgentHardRule.ConvertLoneEnemyMother : AgentHardRule.PursueOwnMateLine;
                     HardRuleResolveTimings.Acc(resolveTimings, forcedMoveTag, sw);
@@ -518,7 +518,7 @@ namespace TelreVia.Ship.Logic.Policy
                         parameters,
                         null,
                         out var hangingDroneAdvance,
-                        requireRoomOutsideMotherLane: false))
+                        allowGeometricWithoutChannelGate: false))
                     {
                         // The advance is used only if its destination also passes the
                         // hanging-escape safety test; otherwise the plain escape searches follow.
@@ -662,7 +662,7 @@ namespace TelreVia.Ship.Logic.Policy
                     parameters,
                     3,
                     out var safeForwardDrone,
-                    requireRoomOutsideMotherLane: true))
+                    allowGeometricWithoutChannelGate: true))
                 {
                     HardRuleResolveTimings.Acc(resolveTimings, AgentHardRule.DronePromotionApproach, sw);
                     return new AgentHardRuleDecision(
@@ -780,8 +780,8 @@ namespace TelreVia.Ship.Logic.Policy
                 // FreeEnemyCapture.
                 var factionOnlyEnemies = SimulationGridBuilder.BuildFactionPositions(gridMap, shipSector.ShipFaction);
                 sw = HardRuleResolveTimings.Start(resolveTimings);
-                // This may uncover an own piece of internal value up to 3, and it must still meet
-                // the same hanging-ally threshold as the plain free capture.
+                // Targets of internal value 3 or more; the pick must still meet the same
+                // hanging-ally threshold as the plain free capture.
                 if (TryFindBestFreeCaptureOrExposing(
                         shipSector,
                         validAttacks,
@@ -790,7 +790,7 @@ namespace TelreVia.Ship.Logic.Policy
                         factionOnlyEnemies,
                         parameters,
                         formationAttackBonus,
-                        maxSelfPieceInternalValueToUncover: 3,
+                        minInternalValue: 3,
                         out var freeCaptureOrExpose)
                     && GetBaseInternalValue(freeCaptureOrExpose) >= undefendedHangingAlly)
                 {
@@ -974,8 +974,8 @@ namespace TelreVia.Ship.Logic.Policy
                     false,
                     oscillationMemory,
                     out var loneMateMove,
-                    requireEscapeCutForStringi: ShouldRequireEscapeCutForStringi(shipSector, gridMap, true),
-                    isPrimaryMateExecutor: loneMoveCut))
+                    requireEscapeCut: ShouldRequireEscapeCutForStringi(shipSector, gridMap, true),
+                    rejectImmediateCapture: loneMoveCut))
                 {
                     HardRuleResolveTimings.Acc(resolveTimings, AgentHardRule.ConvertLoneEnemyMother, sw);
                     return new AgentHardRuleDecision(AgentHardRule.ConvertLoneEnemyMother, null, loneMateMove, false, true);
@@ -1028,7 +1028,7 @@ namespace TelreVia.Ship.Logic.Policy
             // This is the unconstrained safe advance. The narrower call below, needing room
             // outside the mother lane, is tried only if this one fails.
             if (TryFindSafeDroneAdvanceMove(shipSector, validMoves, gridMap, enemyPositions, parameters, null, out var droneApproach2,
-                requireRoomOutsideMotherLane: false))
+                allowGeometricWithoutChannelGate: false))
             {
                 HardRuleResolveTimings.Acc(resolveTimings, AgentHardRule.DronePromotionApproach, sw);
                 return new AgentHardRuleDecision(
@@ -1051,7 +1051,7 @@ namespace TelreVia.Ship.Logic.Policy
                     parameters,
                     3,
                     out var skipWinSafeDroneStep,
-                    requireRoomOutsideMotherLane: true))
+                    allowGeometricWithoutChannelGate: true))
                 {
                     HardRuleResolveTimings.Acc(resolveTimings, AgentHardRule.DronePromotionApproach, sw);
                     return new AgentHardRuleDecision(

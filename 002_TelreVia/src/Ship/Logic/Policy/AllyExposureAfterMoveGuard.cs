@@ -734,7 +734,7 @@ namespace TelreVia.Ship.Logic.Policy
 				return false;
 			}
 
-			if (AttackScoring.IsCertainKillTarget(attacker, target, gridMap, freshJunkIv: 0))
+			if (AttackScoring.IsCertainKillTarget(attacker, target, gridMap, formationAttackBonus: 0))
 			{
 				return true;
 			}

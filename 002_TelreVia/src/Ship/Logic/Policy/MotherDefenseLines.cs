@@ -21,6 +21,20 @@ namespace TelreVia.Ship.Logic.Policy
 
         public IReadOnlyList<ILogicSector> CandidateShips { get; }
 
+        public MotherDefenseLines(
+            bool canEscape,
+            bool canCaptureThreat,
+            IReadOnlyList<ExchangeLineStep> captureThreatLine,
+            IReadOnlyList<ExchangeLineStep> escapeLine,
+            IReadOnlyList<ILogicSector> candidateShips)
+        {
+            CanEscape = canEscape;
+            CanCaptureThreat = canCaptureThreat;
+            CaptureThreatLine = captureThreatLine;
+            EscapeLine = escapeLine;
+            CandidateShips = candidateShips;
+        }
+
         public bool HasLines => CanEscape || CanCaptureThreat;
 
         public static MotherDefenseLines None => default(MotherDefenseLines);

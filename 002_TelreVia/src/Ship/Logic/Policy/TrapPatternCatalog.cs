@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TelreVia.Logic;
-using TelreVia.Utils.Core;
 using UnityEngine;
 
 namespace TelreVia.Ship.Logic.Policy

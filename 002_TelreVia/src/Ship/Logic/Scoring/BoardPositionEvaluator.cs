@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using TelreVia.Grid;
 using TelreVia.Logic;
-using TelreVia.Logic.FormationManager;
+using static TelreVia.Logic.FormationManager;
 using TelreVia.Ship.Logic.Defense;
 using TelreVia.Ship.Logic.Lookahead;
 using TelreVia.Ship.Logic.Policy;

@@ -42,7 +42,7 @@ namespace TelreVia.Ship.Logic.Scoring
                     continue;
                 }
 
-                List<ILogicSector> enemyAttackable = MovementRules.GetReachableAndAttackableSectors(enemySector, gridMap).AttackableSectors;
+                List<ILogicSector> enemyAttackable = MovementRules.GetReachableAndAttackableSectors(enemySector, gridMap).attackable;
                 if (SimulationGridBuilder.IsCoordsInAttackableList(defenderCoords, enemyAttackable))
                 {
                     threateningCount++;
@@ -70,7 +70,7 @@ namespace TelreVia.Ship.Logic.Scoring
                 return 0;
             }
 
-            List<ILogicSector> attackable = MovementRules.GetReachableAndAttackableSectors(memberOnGrid, gridMap).AttackableSectors;
+            List<ILogicSector> attackable = MovementRules.GetReachableAndAttackableSectors(memberOnGrid, gridMap).attackable;
             if (attackable == null)
             {
                 return 0;
@@ -335,8 +335,7 @@ namespace TelreVia.Ship.Logic.Scoring
                     member.DestinationSector,
                     parameters,
                     gridMap,
-                    enemyPositions,
-                    includeTacticalExposure: true);
+                    enemyPositions);
                 // int.MinValue marks a rejected destination. The member is charged a loss instead
                 // of having that sentinel added.
                 if (moveBonus == int.MinValue)

@@ -130,7 +130,7 @@ namespace TelreVia.Ship.Logic.Scoring
             }
 
             Faction faction = shipSector.ShipFaction;
-            if (faction == Faction.Grey)
+            if (faction == Faction.None)
             {
                 return 0;
             }
@@ -730,7 +730,7 @@ namespace TelreVia.Ship.Logic.Scoring
                 Faction enemyFaction = SimulationGridBuilder.ResolveEnemyFaction(enemyPositions, shipSector.ShipFaction);
                 // Grey means no enemy faction was resolved. Both lookahead flags stay false unless
                 // the simulation succeeds with at least one enemy step.
-                if (enemyFaction != Faction.Grey
+                if (enemyFaction != Faction.None
                     && EnemyThreatLookahead.TrySimulateEnemyLookaheadChain(
                         gridAfterHypotheticalMove,
                         enemyFaction,
