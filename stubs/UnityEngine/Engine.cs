@@ -131,7 +131,6 @@ namespace UnityEngine
                 return go.transform;
             var c = (Component)Activator.CreateInstance(type);
             c.gameObject = go;
-            c.name = go.name;
             if (c is Transform t0) go.transform = t0;
             go._components.Add(c);
             if (c is MonoBehaviour mb && !_buildingAsset) _behaviours.Add(mb);
@@ -379,7 +378,6 @@ namespace UnityEngine
                 if (c is Transform || c._destroyed) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType());
                 copy.gameObject = go;
-                copy.name = go.name;
                 go._components.Add(copy);
                 if (copy is MonoBehaviour mb) _behaviours.Add(mb);
                 map[c] = copy;

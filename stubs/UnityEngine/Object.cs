@@ -12,7 +12,9 @@ namespace UnityEngine
         private readonly int _instanceId = ++_nextInstanceId;
         internal bool _destroyed;
 
-        public string name { get; set; }
+        private string _name;
+
+        public virtual string name { get => _name; set => _name = value; }
 
         public int GetInstanceID() => _instanceId;
 
@@ -141,6 +143,7 @@ namespace UnityEngine
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();

@@ -67,6 +67,12 @@ namespace UnityEngine
         public void Rotate(Vector3 eulers) => _localRotation = _localRotation * Quaternion.Euler(eulers);
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
 
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform t = this; t != null; t = t._parent) if (t == parent) return true;
+            return false;
+        }
+
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
