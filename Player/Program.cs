@@ -23,6 +23,8 @@ namespace TelreVia.Player
         private const float Frame = Engine.DefaultFrameSeconds;
         /// <summary>Frames run after an input command, past the game's double-click window.</summary>
         private const float SettleSeconds = 0.5f;
+        /// <summary>What the mouse reports for one notch of the wheel.</summary>
+        private const float WheelNotch = 120f;
         private static bool _quit;
 
         public static int Main(string[] args)
@@ -98,7 +100,7 @@ namespace TelreVia.Player
                     Run(SettleSeconds);
                     break;
                 case "scroll":
-                    InputState.Scroll(new Vector2(0f, float.Parse(arg, CultureInfo.InvariantCulture)));
+                    InputState.Scroll(new Vector2(0f, WheelNotch * float.Parse(arg, CultureInfo.InvariantCulture)));
                     Run(SettleSeconds);
                     break;
                 case "wait": Run(float.Parse(arg, CultureInfo.InvariantCulture)); break;

@@ -20,25 +20,19 @@ namespace UnityEngine
         public float aspect { get => _aspect; set => _aspect = value; }
         public int cullingMask { get => _cullingMask; set => _cullingMask = value; }
 
-        /// <summary>Orthographic projection of an unrotated camera.</summary>
+        /// <summary>Orthographic projection: the screen centre is the camera's position, turned with it.</summary>
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
-            Vector3 c = transform.position;
             float halfH = _orthographicSize, halfW = _orthographicSize * _aspect;
-            return new Vector3(
-                c.x + (position.x / pixelWidth * 2f - 1f) * halfW,
-                c.y + (position.y / pixelHeight * 2f - 1f) * halfH,
-                c.z + position.z);
+            var local = new Vector3((position.x / pixelWidth * 2f - 1f) * halfW, (position.y / pixelHeight * 2f - 1f) * halfH, position.z);
+            return transform.position + transform.rotation * local;
         }
 
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
-            Vector3 c = transform.position;
             float halfH = _orthographicSize, halfW = _orthographicSize * _aspect;
-            return new Vector3(
-                ((position.x - c.x) / halfW + 1f) * 0.5f * pixelWidth,
-                ((position.y - c.y) / halfH + 1f) * 0.5f * pixelHeight,
-                position.z - c.z);
+            Vector3 local = transform.rotation.Inverse() * (position - transform.position);
+            return new Vector3((local.x / halfW + 1f) * 0.5f * pixelWidth, (local.y / halfH + 1f) * 0.5f * pixelHeight, local.z);
         }
     }
 
