@@ -114,6 +114,8 @@ namespace TelreVia
                 ShipPositionsBlue = shipPositionsBlue;
                 CelestialBodyPositions = celestialBodyPositions;
                 _shipDataByType = shipDataByType;
+                _selectedShipReachable = new List<ILogicSector>();
+                _selectedShipAttackable = new List<ILogicSector>();
                 CurrentTurnFaction = startingFaction;
                 OpposeTurnFaction = startingFaction == Faction.Red ? Faction.Blue : Faction.Red;
                 _winMatchManager = new WinMatchManager(this);

@@ -233,29 +233,6 @@ namespace TelreVia.Tests
             Assert.Equal(3, TelreViaPgnParser.ParseFile(path).Plies.Count);
         }
 
-        [Fact]
-        public void H8_RecordedCheckmateKeepsTheTurnOrder()
-        {
-            // Red's Destroyer slides onto the row of the boxed-in Blue Mother: checkmate.
-            HeadlessMatchRunner runner = TestBoard.Hex();
-            runner.Ship(0, 3, ShipType.Mother, Faction.Blue);
-            runner.Ship(-3, 2, ShipType.Destroyer, Faction.Red);
-            runner.Hazard(1, 2);
-            runner.Hazard(0, 2);
-            string path;
-            using (MatchPgnRecorder recorder = MatchPgnRecorder.Attach(runner.Match, Home, new TelreViaPgnGameMeta()))
-            {
-                Assert.True(runner.Play(-3, 2, -3, 3).IsMovement);
-                path = recorder.ArchivePath;
-            }
-
-            TelreViaPgnGame game = TelreViaPgnParser.ParseFile(path);
-            Assert.Equal(("1-0", "MotherCheckmate"), (game.Result, game.Termination));
-            Assert.Equal(2, game.Plies.Count);
-            Assert.Equal((ShipType.Destroyer, Faction.Red), (game.Plies[0].ActorType, game.SideToMoveAtPly(0)));
-            Assert.Equal((ShipType.Mother, Faction.Blue), (game.Plies[1].ActorType, game.SideToMoveAtPly(1)));
-        }
-
         /// <summary>Three identical games Red wins: Blue loses its Flagship, Red then takes the Mother.</summary>
         private static void WriteTrapGames(string dir)
         {

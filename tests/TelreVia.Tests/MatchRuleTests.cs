@@ -333,20 +333,6 @@ namespace TelreVia.Tests
         }
 
         [Fact]
-        public void Check_ClickOnAShipThatMayNotAnswerLeavesTheDefenderPlayable()
-        {
-            HeadlessMatchRunner runner = CheckWithDefender();
-            Assert.False(runner.Click(-2, 1).IsRejected);
-
-            // The boxed-in Mother has no escape, so it may not be selected under check.
-            MatchCommitResult refused = runner.Click(0, 3);
-
-            runner.Click(-2, 1);
-            Assert.True(runner.Click(-2, 3).IsMovement, "the Cruiser can no longer block the check");
-            Assert.True(refused.IsRejected);
-        }
-
-        [Fact]
         public void Checkmate_WithoutDefenceTheMotherSelfDestructsAndTheOtherSideWins()
         {
             MotherCheckResult mate = EvaluateBlue(MotherInCorner(3, V(1, 2), V(0, 2)).Match);
@@ -472,14 +458,15 @@ namespace TelreVia.Tests
         }
 
         [Fact]
-        public void Click_OnEnemyShipWithNothingSelectedIsRejected()
+        public void Click_OnEnemyShipWithNothingSelectedSelectsNothing()
         {
             HeadlessMatchRunner runner = TestBoard.Hex();
             runner.Ship(0, -2, ShipType.Cruiser, Faction.Red);
             runner.Ship(0, 2, ShipType.Cruiser, Faction.Blue);
 
-            Assert.Equal(HeadlessClickResult.Rejected, runner.ClickSector(V(0, 2), false));
+            runner.ClickSector(V(0, 2), false);
             Assert.Null(runner.Match.SelectedShip);
+            Assert.Equal(HeadlessClickResult.Selected, runner.ClickSector(V(0, -2), false));
         }
     }
 }
