@@ -182,7 +182,6 @@ namespace UnityEngine
     /// <summary>A data asset: it stands in no scene and gets no frame calls.</summary>
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T { name = typeof(T).Name };
     }
 
     [AttributeUsage(AttributeTargets.Field)]

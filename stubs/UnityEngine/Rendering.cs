@@ -123,9 +123,6 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(Shader.PropertyToID(name), out Color c) ? c : default;
-        public float GetFloat(string name) => _floats.TryGetValue(Shader.PropertyToID(name), out float f) ? f : 0f;
-        public bool isEmpty => _colors.Count == 0 && _floats.Count == 0;
 
         public void Clear() { _colors.Clear(); _floats.Clear(); }
 
