@@ -112,6 +112,10 @@ namespace TelreVia.Player
                 typeof(CameraShake), typeof(MainCameraZoom), typeof(Animations));
             Set(rig.GetComponent<GameManager>(), "redCamera", red);
             Set(rig.GetComponent<GameManager>(), "blueCamera", blue);
+            // The view is the human side's; with Red not played by a human, Blue's when it is.
+            bool redHuman = options.RedHuman && options.Ollama != Faction.Red;
+            bool blueHuman = options.BlueHuman && options.Ollama != Faction.Blue;
+            Set(rig.GetComponent<GameManager>(), "currentPlayerFaction", !redHuman && blueHuman ? Faction.Blue : Faction.Red);
             Set(rig.GetComponent<Animations>(), "explosionShipVFX", assets.Explosion);
 
             GameObject board = Go("Board", null, typeof(GridGenerator), typeof(SectorHighlightManager));
@@ -138,8 +142,8 @@ namespace TelreVia.Player
             GameObject match = Go("Match", null, typeof(PlayModeSimulationConfig), typeof(MatchSetupConfig),
                 typeof(RuntimeMatchAiDriver), typeof(MatchPgnArchiveHost));
             var setup = match.GetComponent<MatchSetupConfig>();
-            Set(setup, "redIsHuman", options.RedHuman && options.Ollama != Faction.Red);
-            Set(setup, "blueIsHuman", options.BlueHuman && options.Ollama != Faction.Blue);
+            Set(setup, "redIsHuman", redHuman);
+            Set(setup, "blueIsHuman", blueHuman);
             Set(setup, "aiConfig", match.GetComponent<PlayModeSimulationConfig>());
             if (options.Seed != 0) Set(match.GetComponent<PlayModeSimulationConfig>(), "randomSeed", options.Seed);
             if (options.Ollama != Faction.None)

@@ -107,6 +107,9 @@ namespace TelreVia.Tests
                 && Text(s, "GameUI/PanelBlue/AiReasoningScroll/Viewport/ShipDescription") == GameText("ai_panel_intro_body"), "J17: the AI's panel introduces it");
             Check(run, s.Contains("image GameUI/FactionDisplay #FF0000") && s.Contains("text GameUI/FactionDisplay/FactionText #FF0000: " + GameText("grid_red_team")),
                 "J18: the faction label names the red side in red");
+            using PlayerRun blue = Start(OpenBoard + "screen\n", "--red ai --blue human --seed 7");
+            Check(blue, blue.LastScreen.Contains("camera BlueCamera ") && blue.LastScreen.Contains("FactionText #0000FF"),
+                "J8: with Blue the human side, Blue's camera and label are on");
         }
 
         [Fact]
