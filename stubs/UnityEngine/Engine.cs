@@ -42,8 +42,8 @@ namespace UnityEngine
         /// <summary>Called when the game asks to quit.</summary>
         public static event Action QuitRequested;
 
-        /// <summary>Every frame, after the engine's own work, for the host.</summary>
-        public static int FrameCount { get; private set; }
+        /// <summary>Frames run so far.</summary>
+        internal static int FrameCount { get; private set; }
 
         // ---------------- host API ----------------
 
@@ -82,7 +82,6 @@ namespace UnityEngine
             foreach (MonoBehaviour b in _behaviours.ToArray())
                 if (!b._destroyed && b._started && b.isActiveAndEnabled) Call(b, "LateUpdate");
             EndFrame();
-            InputSystem.InputState.EndFrame();
             FrameCount++;
         }
 
@@ -523,7 +522,6 @@ namespace UnityEngine
 
         // ---------------- scenes ----------------
 
-        internal static Scene ToScene(SceneData data) => new Scene(data);
         internal static SceneData Active => ActiveOrDefault();
         internal static IReadOnlyList<SceneData> Loaded => _loaded;
 

@@ -31,8 +31,6 @@ namespace UnityEngine.InputSystem
             Mouse.current._scroll.value = _queuedScroll ?? Vector2.zero;
             _queuedScroll = null;
         }
-
-        internal static void EndFrame() { }
     }
 
     public class Mouse
