@@ -1,6 +1,8 @@
 // The Player: the host's part of the engine. It builds the scenes, runs the frames and turns typed
 // commands (one a line on standard input) into mouse and keyboard input:
 //   click S | dclick S | hover S   mouse over sector S (board label or q,r) or a UI object; click once, twice, or not
+//   click | dclick                 click once or twice where the mouse is
+//   drag DX DY                     hold the middle button and move the mouse by DX, DY screen pixels
 //   button NAME                    point at the UI button NAME and click it
 //   key NAME                       press a key for one frame (escape, space, a letter)
 //   scroll N                       turn the mouse wheel N notches
@@ -25,6 +27,8 @@ namespace TelreVia.Player
         private const float SettleSeconds = 0.5f;
         /// <summary>What the mouse reports for one notch of the wheel.</summary>
         private const float WheelNotch = 120f;
+        /// <summary>Frames a drag spreads its movement over.</summary>
+        private const int DragFrames = 10;
         private static bool _quit;
 
         public static int Main(string[] args)
@@ -55,6 +59,7 @@ namespace TelreVia.Player
                     Console.Out.WriteLine("error: " + e.Message);
                 }
             }
+            Engine.Shutdown();
             return 0;
         }
 
@@ -88,8 +93,9 @@ namespace TelreVia.Player
             string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
             switch (command)
             {
-                case "click": PointAt(arg); Click(1); break;
-                case "dclick": PointAt(arg); Click(2); break;
+                case "click": if (arg.Length > 0) PointAt(arg); Click(1); break;
+                case "dclick": if (arg.Length > 0) PointAt(arg); Click(2); break;
+                case "drag": Drag(arg); break;
                 case "hover": PointAt(arg); Run(SettleSeconds); break;
                 case "button": PointAtButton(arg); Click(1); break;
                 case "key":
@@ -127,6 +133,24 @@ namespace TelreVia.Player
                 PointerInput.Click();
                 Run(Frame);
             }
+            Run(SettleSeconds);
+        }
+
+        /// <summary>Holds the middle button while the mouse moves by DX, DY screen pixels over a few frames.</summary>
+        private static void Drag(string arg)
+        {
+            string[] d = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (d.Length != 2) throw new ArgumentException("drag takes DX DY");
+            var delta = new Vector2(float.Parse(d[0], CultureInfo.InvariantCulture), float.Parse(d[1], CultureInfo.InvariantCulture));
+            Vector2 start = Mouse.current.position.ReadValue();
+            InputState.SetButton(Mouse.current.middleButton, true);
+            Run(Frame);
+            for (int i = 1; i <= DragFrames; i++)
+            {
+                InputState.SetMousePosition(start + delta * ((float)i / DragFrames));
+                Run(Frame);
+            }
+            InputState.SetButton(Mouse.current.middleButton, false);
             Run(SettleSeconds);
         }
 

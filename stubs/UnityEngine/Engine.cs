@@ -87,6 +87,13 @@ namespace UnityEngine
 
         internal static void Quit() => QuitRequested?.Invoke();
 
+        /// <summary>Ends the run as the engine quits: every scene is unloaded, so its behaviours get OnDisable and OnDestroy.</summary>
+        public static void Shutdown()
+        {
+            foreach (SceneData s in _loaded.ToArray()) UnloadNow(s);
+            if (_dontDestroy != null) foreach (GameObject root in _dontDestroy.roots.ToArray()) DestroyNow(root);
+        }
+
         // ---------------- objects and components ----------------
 
         internal static void Register(GameObject go)

@@ -116,6 +116,10 @@ namespace TelreVia.Tests
             float.Parse(Regex.Match(screen, @"^camera \S+ size=(-?[0-9.]+)", RegexOptions.Multiline).Groups[1].Value,
                 System.Globalization.CultureInfo.InvariantCulture);
 
+        public static float CameraX(string screen) =>
+            float.Parse(Regex.Match(screen, @"^camera .* at \((-?[0-9.]+),", RegexOptions.Multiline).Groups[1].Value,
+                System.Globalization.CultureInfo.InvariantCulture);
+
         /// <summary>A GameTexts entry as shipped with the game (column en or it), "\n" kept as the screen shows it.</summary>
         public static string GameText(string key, string locale = "en")
         {

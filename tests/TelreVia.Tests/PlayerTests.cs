@@ -19,7 +19,7 @@ namespace TelreVia.Tests
         private static void Check(PlayerRun run, bool condition, string what) => Assert.True(condition, run.Fail(what));
 
         [Fact]
-        public void J1_Splash_GoesHome_AndAKeySkipsIt()
+        public void J1_Splash_GoesHome_AndAKeyOrClickSkipsIt()
         {
             using (PlayerRun run = Start("wait 4.5\nscreen\n"))
                 Check(run, run.LastScreen.StartsWith("scenes: Home Scene"), "J1: the splash goes on to Home Scene");
@@ -28,6 +28,8 @@ namespace TelreVia.Tests
                 Check(run, run.Screens()[0].StartsWith("scenes: Splash Scene"), "J1: the splash is still on at 1 s");
                 Check(run, run.Screens()[1].StartsWith("scenes: Home Scene"), "J1: a key skips the video");
             }
+            using (PlayerRun run = Start("wait 0.5\nclick\nwait 0.5\nscreen\n"))
+                Check(run, run.LastScreen.StartsWith("scenes: Home Scene"), "J1: a click skips the video");
         }
 
         [Fact]
@@ -184,13 +186,18 @@ namespace TelreVia.Tests
         }
 
         [Fact]
-        public void J16_Camera_ScrollZoomsWithinBounds()
+        public void J16_Camera_ScrollZoomsAndDragPansWithinBounds()
         {
-            using PlayerRun run = Start(OpenBoard + "screen\nscroll 3\nscreen\nscroll -300\nwait 1\nscreen\nscroll 500\nwait 1\nscreen\n", HvAi);
-            float[] size = run.Screens().Select(CameraSize).ToArray();
+            using PlayerRun run = Start(OpenBoard + "screen\nscroll 3\nscreen\nscroll -300\nwait 1\nscreen\nscroll 500\nwait 1\nscreen\n"
+                + "drag 200 0\nscreen\ndrag 50000 0\nscreen\ndrag 50000 0\nscreen\n", HvAi);
+            var s = run.Screens();
+            float[] size = s.Select(CameraSize).ToArray();
             Check(run, size[1] < size[0], "J16: scrolling in shrinks the view");
             Check(run, size[2] > 19.9f && size[2] <= 20f, "J16: scrolling out stops at the largest size (20)");
             Check(run, size[3] >= 2f && size[3] < 2.1f, "J16: scrolling in stops at the smallest size (2)");
+            float[] x = s.Select(CameraX).ToArray();
+            Check(run, x[4] < x[3], "J16: dragging right with the middle button pans the view left");
+            Check(run, x[5] < x[4] && x[6] == x[5], "J16: a large drag stops at the board's bound");
         }
 
         [Fact]
@@ -221,6 +228,7 @@ namespace TelreVia.Tests
             string log = System.IO.Directory.GetFiles(System.IO.Path.Combine(run.Home, "temp"), "PlayMode-actions-seed7-*.txt").Single();
             string text = System.IO.File.ReadAllText(log);
             Check(run, text.Contains("Turno 0: Red [Drone] movimento 0,-6→0,-5") && text.Contains(ai.Value.Trim()), "J23: the action log holds both turns");
+            Check(run, text.TrimEnd().Split('\n').Last().StartsWith("# end turn=2: Partita interrotta"), "J23: quitting mid-match ends the log as interrupted");
             string pgn = System.IO.Directory.GetFiles(System.IO.Path.Combine(run.Home, "TelreVia-Archive"), "g0001.spgn", System.IO.SearchOption.AllDirectories).Single();
             var game = TelreVia.Logic.TelreViaPgnParser.ParseFile(pgn);
             Check(run, game.Plies.Count == 2 && game.Plies[0].ActorType == TelreVia.Ship.ShipType.Drone
