@@ -74,7 +74,7 @@ public class CameraShake : MonoBehaviour
 
     private IEnumerator Recoil(Camera camera)
     {
-        Vector3 originalPosition = transform.localPosition;
+        Vector3 originalPosition = camera.transform.localPosition;
         // With recoilMagnitude 0.2, the target is 0.2 units below the start along local y.
         Vector3 recoilPosition = originalPosition - new Vector3(0f, recoilMagnitude, 0f);
 
@@ -84,7 +84,7 @@ public class CameraShake : MonoBehaviour
         {
             // The fraction goes from 0 up to just under 1, for example 0.05 / 0.1 = 0.5 halfway,
             // so the loop never lands exactly on the target.
-            transform.localPosition = Vector3.Lerp(originalPosition, recoilPosition, elapsed / recoilDuration);
+            camera.transform.localPosition = Vector3.Lerp(originalPosition, recoilPosition, elapsed / recoilDuration);
 
             elapsed += Time.deltaTime;
 
