@@ -89,7 +89,19 @@ namespace TelreVia.Grid
                 }
 
                 _exposedToCounterattackSectors.Add(sectorPrefab);
-                SetSectorState(sectorPrefab, SectorStateView.ExposedToCounterattack);
+                var view = sectorPrefab.View;
+                if (view == null || view.IsSelected)
+                {
+                    continue;
+                }
+
+                var shownState = _hoverRestoreStates.TryGetValue(sectorPrefab, out var savedState)
+                    ? savedState
+                    : view.SectorState;
+                if (!IsTransientSelectionState(shownState))
+                {
+                    TryApplyPersistentHighlight(sectorPrefab);
+                }
             }
         }
 
