@@ -244,6 +244,8 @@ namespace TelreVia
         private void ResolvePendingFormationIntent(SectorPrefab clickedSector)
         {
             StopSelectionTimer();
+            waitingForDoubleClick = false;
+            pendingDoubleClickIntent = PendingDoubleClickIntent.None;
 
             SectorPrefab firstClick = selectedCellOnFirstClick;
             selectedCellOnFirstClick = null;
@@ -270,6 +272,8 @@ namespace TelreVia
         private void ResolvePendingAttackIntent(SectorPrefab clickedSector)
         {
             StopSelectionTimer();
+            waitingForDoubleClick = false;
+            pendingDoubleClickIntent = PendingDoubleClickIntent.None;
 
             SectorPrefab firstClick = selectedCellOnFirstClick;
             selectedCellOnFirstClick = null;

@@ -178,10 +178,12 @@ namespace TelreVia.Tests
         [Fact]
         public void J13_Formation_MembersHighlighted_WholeFormationMoves()
         {
-            using PlayerRun run = Start(OpenBoard + "click 0,-6\ndclick 0,-6\nscreen\nclick 0,-5\nwait 3\nscreen\n", HvH);
+            using PlayerRun run = Start(OpenBoard + "click 0,-6\ndclick 0,-6\nscreen\nwait 1\ndclick 0,-6\nwait 1\ndclick 0,-6\nwait 1\nscreen\n"
+                + "click 0,-5\nwait 3\nscreen\n", HvH);
             var s = run.Screens();
             Check(run, SectorLine(s[0], -1, -6)?.EndsWith("[FormationMember]") == true && SectorLine(s[0], 1, -6)?.EndsWith("[FormationMember]") == true, "J13: the neighbours are formation members");
-            Check(run, new[] { -1, 0, 1 }.All(q => ShipAt(s[1], q, -5) == "Red Drone" && ShipAt(s[1], q, -6) == null),
+            Check(run, SectorLine(s[1], -1, -6)?.EndsWith("[FormationMember]") == true, "J13: a double click leaves the formation and the next one forms it again");
+            Check(run, new[] { -1, 0, 1 }.All(q => ShipAt(s[2], q, -5) == "Red Drone" && ShipAt(s[2], q, -6) == null),
                 "J13: the leader's move took the whole formation one row forward");
         }
 
