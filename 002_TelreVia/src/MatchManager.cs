@@ -475,9 +475,9 @@ namespace TelreVia
             {
                 if ((sector != null && sector.ShipInSector == ShipType.None) || _selectedShip == sector)
                     return false;
-                SelectSectorSource(sector);
+                bool ok = SelectSectorSource(sector);
                 RefreshState();
-                return true;
+                return ok;
             }
             private bool SelectTarget(ILogicSector sector)
             {

@@ -464,7 +464,7 @@ namespace TelreVia.Tests
             runner.Ship(0, -2, ShipType.Cruiser, Faction.Red);
             runner.Ship(0, 2, ShipType.Cruiser, Faction.Blue);
 
-            runner.ClickSector(V(0, 2), false);
+            Assert.Equal(HeadlessClickResult.Rejected, runner.ClickSector(V(0, 2), false));
             Assert.Null(runner.Match.SelectedShip);
             Assert.Equal(HeadlessClickResult.Selected, runner.ClickSector(V(0, -2), false));
         }
