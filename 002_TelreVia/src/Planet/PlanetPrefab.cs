@@ -14,7 +14,7 @@ namespace TelreVia.Planet
         public PlanetPrefab GetPlanetPrefab(CelestialBodyType targetType)
         {
             // When several entries share a type, the first match wins.
-            PlanetPrefab foundPlanet = Planets.Find(planet => planet.Type == targetType);
+            PlanetPrefab foundPlanet = Planets.Find(planet => planet != null && planet.Type == targetType);
 
             if (foundPlanet == null)
             {

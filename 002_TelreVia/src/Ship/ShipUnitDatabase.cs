@@ -118,7 +118,7 @@ namespace TelreVia.Ship
         public ShipUnitSettings GetSettings(ShipType id)
         {
             // Returns null when no unit has the id. With duplicates, the first match wins.
-            return archivioUnita.Find(u => u.Id == id);
+            return archivioUnita.Find(u => u != null && u.Id == id);
         }
 
         public Dictionary<ShipType, ShipData> GetLogicDatabase()
