@@ -362,7 +362,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                     }
                 }
 
-                return best;
+                return best == ScoreNegInf ? EvaluatePosition(grid, state) : best;
             }
 
             int bestMin = ScorePosInf;

@@ -252,7 +252,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                         break;
                 }
 
-                return maxEval;
+                return maxEval == ScoreNegInf ? EvaluatePosition(grid, state) : maxEval;
             }
 
             int minEval = ScorePosInf;
