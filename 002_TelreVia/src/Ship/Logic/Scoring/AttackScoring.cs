@@ -473,10 +473,7 @@ namespace TelreVia.Ship.Logic.Scoring
                     continue;
                 }
 
-                int value = ShipLogicAgent.GetEffectiveInternalValue(
-                    sector,
-                    gridMap,
-                    parameters);
+                int value = GetBaseInternalValue(sector);
 
                 if (value > bestValue)
                 {
