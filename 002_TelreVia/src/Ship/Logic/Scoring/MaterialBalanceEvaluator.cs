@@ -245,7 +245,7 @@ namespace TelreVia.Ship.Logic.Scoring
 
         private static int GetBaseInternalValue(TelreVia.Logic.ILogicSector sector)
         {
-            if (sector == null || !sector.GetShipData(out var shipData))
+            if (sector == null || sector.ShipInSector == ShipType.Mother || !sector.GetShipData(out var shipData))
             {
                 return 0;
             }
