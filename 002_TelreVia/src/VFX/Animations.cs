@@ -279,7 +279,7 @@ namespace TelreVia.VFX
 
                         // In a remote attack the target recoils only after the missile or hold,
                         // starting from wherever it is now.
-                        if (targetShip.ShipType != ShipType.Mother)
+                        if (targetShip.ShipType != ShipType.Mother && targetShipVisual != null)
                         {
                             Vector3 currentTargetPosition = targetShipVisual.transform.position;
                             yield return StartCoroutine(MoveVisualRoutine(targetShipVisual, currentTargetPosition, recoilPosition, attackImpactDurationSeconds, null));
@@ -337,7 +337,7 @@ namespace TelreVia.VFX
                     }
                 }
 
-                if (isRemoteAttack && targetShip.ShipType != ShipType.Mother)
+                if (isRemoteAttack && targetShip.ShipType != ShipType.Mother && targetShipVisual != null)
                 {
                     Vector2 targetCurrentPosition = targetShipVisual.transform.position;
                     yield return StartCoroutine(RotateToDirectionRoutine(targetShipVisual, targetCurrentPosition, targetCurrentPosition + targetInitialFacing.normalized));
@@ -959,7 +959,7 @@ namespace TelreVia.VFX
                 Vector2 startPosition = spawnPosition;
                 // The base point is re-aimed at the target's live position every frame, so the
                 // missile still lands if the target moves.
-                Vector2 liveTargetPosition = targetShipVisual.transform.position;
+                Vector2 liveTargetPosition = targetShipVisual != null ? targetShipVisual.transform.position : targetPosition;
                 Vector2 towardTarget = liveTargetPosition - startPosition;
                 if (towardTarget.sqrMagnitude <= 0.000001f)
                 {
