@@ -1,5 +1,5 @@
 // Stand-in for the Ollama server (a local LLM server that is not available here), written from the
-// game's own clients (002_TelreVia/src/OllamaAI: OllamaNativeClient.cs, OllamaClient.cs,
+// game's own clients (TelreVia/src/OllamaAI: OllamaNativeClient.cs, OllamaClient.cs,
 // OllamaTurnMessageBuilder.cs, OllamaPromptBuilder.cs, OllamaMoveParser.cs) for local play and
 // tests. It runs no model: it reads the numbered legal moves the game sends ("  N) label" lines
 // under "Legal moves:") and answers with one of those numbers, which OllamaMoveParser accepts.
