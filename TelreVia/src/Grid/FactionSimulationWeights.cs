@@ -9,7 +9,7 @@ using UnityEngine;
 namespace TelreVia.Grid
 {
     /// <summary>
-    /// Pesi separati per fazione nella simulazione PlayMode (test 7–8): non dipendono dai Scriptable dei prefab del campo.
+    /// Pesi separati per fazione nella simulazione PlayMode: non dipendono dai Scriptable dei prefab del campo.
     /// </summary>
     [System.Serializable]
     public class FactionSimulationWeights

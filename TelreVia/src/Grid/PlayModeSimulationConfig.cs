@@ -7,7 +7,7 @@ using UnityEngine;
 namespace TelreVia.Grid
 {
     /// <summary>
-    /// Configurazione della simulazione PlayMode (test 7–8), con pesi separati per fazione.
+    /// Configurazione della simulazione PlayMode, con pesi separati per fazione.
     /// </summary>
     public class PlayModeSimulationConfig : MonoBehaviour
     {

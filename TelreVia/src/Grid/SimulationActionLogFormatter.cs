@@ -8,7 +8,7 @@ using System.Text;
 namespace TelreVia.Grid
 {
     /// <summary>
-    /// Semantica delle tuple Fase 5–6 per log e metriche di tuning: solo etichette leggibili.
+    /// Semantica delle tuple per log e metriche di tuning: solo etichette leggibili.
     /// </summary>
     public static class SimulationActionLogFormatter
     {

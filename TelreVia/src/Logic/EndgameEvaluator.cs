@@ -7,7 +7,7 @@ using TelreVia.Ship.Logic.Lookahead;
 namespace TelreVia.Logic
 {
     /// <summary>
-    /// Fase 16: stato di check alla Mother, stalemate e insufficient material (logica pura, no MonoBehaviour).
+    /// Stato di check alla Mother, stalemate e insufficient material (logica pura, no MonoBehaviour).
     /// </summary>
     public sealed class EndgameEvaluator
     {

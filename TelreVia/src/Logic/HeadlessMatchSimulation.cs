@@ -16,7 +16,7 @@ using Debug = UnityEngine.Debug;
 namespace TelreVia.Logic
 {
     /// <summary>
-    /// Partite AI-vs-AI complete senza scena, UI o input — per analytics e CI (ADR-002 §7.2).
+    /// Partite AI-vs-AI complete senza scena, UI o input — per analytics e CI.
     /// Riusa lo stesso motore del playtest (<see cref="HeadlessAiTurnSolver"/>).
     /// </summary>
     public static class HeadlessMatchSimulation

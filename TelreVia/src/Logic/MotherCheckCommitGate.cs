@@ -7,7 +7,7 @@ using UnityEngine;
 namespace TelreVia.Logic
 {
     /// <summary>
-    /// Gate di commit pezzo 4: <see cref="MotherCheckRules"/> valuta la mossa;
+    /// Gate di commit: <see cref="MotherCheckRules"/> valuta la mossa;
     /// qui vive il permesso concreto e i predicati condivisi dal flusso commit
     /// e dall'invariante di restore.
     /// </summary>
@@ -105,7 +105,7 @@ namespace TelreVia.Logic
         }
 
         /// <summary>
-        /// Pezzo B: come <see cref="FilterMovesUnderCheck"/>, ma tiene solo le destinazioni
+        /// Come <see cref="FilterMovesUnderCheck"/>, ma tiene solo le destinazioni
         /// per cui <see cref="MotherCheckRules.WouldResolveLethalMotherCheckAfterMove"/> /
         /// <see cref="MotherCheckRules.WouldResolveLethalMotherCheckAfterAttack"/> (attacco
         /// ravvicinato o a distanza) risolvono lo scacco letale.
@@ -171,7 +171,7 @@ namespace TelreVia.Logic
         }
 
         /// <summary>
-        /// Pezzo 4 — gate di commit: sotto scacco una mossa è legale solo se
+        /// Gate di commit: sotto scacco una mossa è legale solo se
         /// valutata con <see cref="MotherCheckRules.WouldResolveLethalMotherCheckAfterMove"/>.
         /// Se il progetto non risolve (<c>Evaluate != None</c>), il commit viene rifiutato.
         /// In ogni caso la mossa resta soggetta a
@@ -214,7 +214,7 @@ namespace TelreVia.Logic
         }
 
         /// <summary>
-        /// Pezzo 4 — gate di commit attacco: stessa logica della mossa su
+        /// Gate di commit attacco: stessa logica della mossa su
         /// <see cref="MotherCheckRules.WouldResolveLethalMotherCheckAfterAttack"/> /
         /// <see cref="MotherCheckRules.WouldAllyAttackExposeMotherToLethalThreat"/>.
         /// </summary>
@@ -253,7 +253,7 @@ namespace TelreVia.Logic
         }
 
         /// <summary>
-        /// Pezzi 5–6: predicato del fine turno valutato sulla board corrente.
+        /// Predicato del fine turno valutato sulla board corrente.
         /// Vero quando la fazione non è più in scacco letale.
         /// </summary>
         public static bool IsLethalCheckCleared(
@@ -267,7 +267,7 @@ namespace TelreVia.Logic
         }
 
         /// <summary>
-        /// Pezzo 6 — invariante terminale commit su mossa o scenario: lo scacco
+        /// Invariante terminale commit su mossa o scenario: lo scacco
         /// letale non deve più risultare attivo per la fazione che ha appena mosso.
         /// </summary>
         public static bool IsCheckResolvedAfterCommittedAction(

@@ -13,7 +13,7 @@ namespace TelreVia.Ship.Logic
     public class ShipLogicAgentParameters
     {
         // -----------------------------------------------------------------------
-        // Profili (rif. 3.A.2)
+        // Profili
         // -----------------------------------------------------------------------
         [Header("Profili")]
         [Tooltip("Pressione offensiva generica (avanzamento, soft attack).")]

@@ -8,9 +8,9 @@ using UnityEngine;
 namespace TelreVia.Ship.Logic.Policy
 {
 	/// <summary>
-	/// WR11di-6: MOVE との after で、高価値味方が無防のまま「取り返せない相手」に取られないか。
-	/// WR11di follow-up: 迂回で escort が離れて新規に HANG となる MOVE zug を弾く（CanCertainKillFrom 再帰相手は zug 効果込みの grid）。
-	/// WR11di-16〜23: WhyDie に準ずる HANG / 「取り返せない」は CertainKill 相当（大きさ相対のみで未防だと見ない）。
+	/// MOVE との after で、高価値味方が無防のまま「取り返せない相手」に取られないか。
+	/// 迂回で escort が離れて新規に HANG となる MOVE zug を弾く（CanCertainKillFrom 再帰相手は zug 効果込みの grid）。
+	/// WhyDie に準ずる HANG / 「取り返せない」は CertainKill 相当（大きさ相対のみで未防だと見ない）。
 	/// soft exposed は DestinationExposeAllyPenalty のみ（hard unless mate はしない）。靶は WhyDie 同様グリッド走査のみ。
 	/// </summary>
 	public static class AllyExposureAfterMoveGuard

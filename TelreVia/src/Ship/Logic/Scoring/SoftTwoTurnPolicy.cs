@@ -8,10 +8,10 @@ namespace TelreVia.Ship.Logic.Scoring
     /// <summary>
     /// Policy per applicare o saltare il bonus soft 2T nello scoring destinazione.
     ///
-    /// IDEA A (definisce quando applicare):
+    /// Quando applicarlo:
     ///   Skip in apertura (<see cref="EnableSkipInOpening"/>), salvo contesto forzato.
     ///
-    /// IDEA B (definisce dove usare la reachability avversaria):
+    /// Dove usare la reachability avversaria:
     ///   Applica il bonus alle destinazioni di un NUOVO pezzo solo quando il contesto
     ///   suggerisce difesa reattiva / valutazione di scambio significativa.
     /// </summary>
@@ -54,7 +54,7 @@ namespace TelreVia.Ship.Logic.Scoring
         }
 
         /// <summary>
-        /// IDEA B: contesto critico che forza l'applicazione del soft anche in apertura.
+        /// Contesto critico che forza l'applicazione del soft anche in apertura.
         /// </summary>
         public static bool IsForcedSoft2TContext(
             bool isCheckResolution,
