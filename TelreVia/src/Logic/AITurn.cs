@@ -564,17 +564,17 @@ namespace TelreVia.Logic
         {
             var invalid = System.IO.Path.GetInvalidFileNameChars();
             var sb = new System.Text.StringBuilder(token.Length);
-            foreach (var t in token)
+            foreach (var ch in token)
             {
                 var bad = false;
-                foreach (var t1 in invalid)
-                    if (t == t1)
+                foreach (var invalidChar in invalid)
+                    if (ch == invalidChar)
                     {
                         bad = true;
                         break;
                     }
 
-                sb.Append(bad || t == ' ' ? '-' : t);
+                sb.Append(bad || ch == ' ' ? '-' : ch);
             }
 
             return sb.ToString();

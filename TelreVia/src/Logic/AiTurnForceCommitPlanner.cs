@@ -169,16 +169,16 @@ namespace TelreVia.Logic
                         // preference stays.
                         if (isMotherCheckActive)
                         {
-                            bool meleeBlocks = MotherCheckCommitGate.CanCommitAttack(
+                            bool meleeAllowed = MotherCheckCommitGate.CanCommitAttack(
                                 isMotherCheckActive, sector, target, faction, gridMap, allies, enemies,
                                 false, formationBonus, default(FormationManager.FormationMovementPlan), out _);
-                            bool rangedBlocks = MotherCheckCommitGate.CanCommitAttack(
+                            bool remoteAllowed = MotherCheckCommitGate.CanCommitAttack(
                                 isMotherCheckActive, sector, target, faction, gridMap, allies, enemies,
                                 true, formationBonus, default(FormationManager.FormationMovementPlan), out _);
 
-                            if (rangedBlocks && !meleeBlocks)
+                            if (remoteAllowed && !meleeAllowed)
                                 preferMelee = false;
-                            else if (meleeBlocks && !rangedBlocks)
+                            else if (meleeAllowed && !remoteAllowed)
                                 preferMelee = true;
                         }
 

@@ -242,7 +242,7 @@ namespace TelreVia.Logic
             // The anchor is the first star found in the map, or (0, 0) when there is none.
             Vector2Int deepSpaceAnchor = GetBoardCenterOrStarCoords(gridMap);
             int lowestRank = int.MaxValue;
-            int farthestDistanceFromAnchor = int.MaxValue;
+            int nearestDistanceFromAnchor = int.MaxValue;
 
             foreach (Vector2Int direction in AxialDirections)
             {
@@ -264,17 +264,17 @@ namespace TelreVia.Logic
                 int distanceFromAnchor = GridCoordinates.HexDistance(adjacentSector.AxialCoords, deepSpaceAnchor);
 
                 // The lowest internalValue is sacrificed first. On equal rank the escort nearer
-                // the anchor wins, whatever the variable's name says. On a full tie the first one
-                // in AxialDirections order is kept, because a later one must be strictly better.
+                // the anchor wins. On a full tie the first one in AxialDirections order is kept,
+                // because a later one must be strictly better.
                 bool preferByRank = rank < lowestRank;
-                bool preferByTieBreak = rank == lowestRank && distanceFromAnchor < farthestDistanceFromAnchor;
+                bool preferByTieBreak = rank == lowestRank && distanceFromAnchor < nearestDistanceFromAnchor;
                 if (!preferByRank && !preferByTieBreak)
                 {
                     continue;
                 }
 
                 lowestRank = rank;
-                farthestDistanceFromAnchor = distanceFromAnchor;
+                nearestDistanceFromAnchor = distanceFromAnchor;
                 escortSector = adjacentSector;
                 escortShipType = adjacentSector.ShipInSector;
                 escortShipFaction = adjacentSector.ShipFaction;

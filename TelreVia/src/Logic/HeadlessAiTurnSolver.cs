@@ -366,14 +366,14 @@ namespace TelreVia.Logic
                                 match.GridMap,
                                 enemyPositions,
                                 weights.GetAgentParameters(gamePhase));
-                        var forcedCapSingle = SoftTwoTurnPolicy.IsForcedSoft2TContext(
+                        var forcedSoft2TSingle = SoftTwoTurnPolicy.IsForcedSoft2TContext(
                             isMotherCheckBranch,
                             cand.Agent.IsSurvivalCritical,
                             cand.IsOwnHangingPiece,
                             cand.Agent.IsCurrentlyUnderThreat);
                         var applySoft2TSingle = SoftTwoTurnPolicy.ShouldApplySoft2T(
                             resolvePhaseContext.InOpeningPhase,
-                            forcedCapSingle);
+                            forcedSoft2TSingle);
                         SoftTwoTurnPolicy.SelectBestDestination(
                             cand.ValidMoves,
                             (dest, withSoft2T) => GetOrComputeMoveSoftScore(
@@ -546,7 +546,7 @@ namespace TelreVia.Logic
                                        && ShipLogicAgent.PreferMeleeAttack(cand.Sector, attackTarget, match.GridMap, formationBonus, enemyPositions));
 
                     var survivalCriticalForFormation = cand.Agent != null && cand.Agent.IsSurvivalCritical;
-                    var motherMelee = cand.Sector.ShipInSector == ShipType.Mother;
+                    var isMother = cand.Sector.ShipInSector == ShipType.Mother;
                     var formationMeleeSafe = !survivalCriticalForFormation
                                           && attackTarget != null
                                           && canStartFormationHere
@@ -604,10 +604,10 @@ namespace TelreVia.Logic
                     if (cand.Sector.ShipInSector == ShipType.Drone && moveTarget != null)
                     {
                         // Forward for Blue is decreasing y, for Red increasing y. A Red drone
-                        // going from y 3 to y 4 gives fDy = 1 and counts as forward.
-                        int fDy = moveTarget.AxialCoords.y - cand.Sector.AxialCoords.y;
-                        bool ownFwdF = cand.Sector.ShipFaction == Faction.Blue ? fDy < 0 : fDy > 0;
-                        droneForwardFormationMove = ownFwdF && moveFormationNetScore + moveFormationBias >= 0;
+                        // going from y 3 to y 4 gives deltaY = 1 and counts as forward.
+                        int deltaY = moveTarget.AxialCoords.y - cand.Sector.AxialCoords.y;
+                        bool isForwardStep = cand.Sector.ShipFaction == Faction.Blue ? deltaY < 0 : deltaY > 0;
+                        droneForwardFormationMove = isForwardStep && moveFormationNetScore + moveFormationBias >= 0;
                     }
 
                     // The formation must really activate, lose no friend for certain, and not be
@@ -622,7 +622,7 @@ namespace TelreVia.Logic
                                         && !moveFormationSelfBlocked
                                         && (moveFormationNetScore + moveFormationBias >= 0
                                             || droneForwardFormationMove
-                                            || (motherMelee && cand.Agent != null && cand.Agent.IsCurrentlyUnderThreat));
+                                            || (isMother && cand.Agent != null && cand.Agent.IsCurrentlyUnderThreat));
                     // The formation move is vetoed if moving this ally would leave its own mother
                     // under a lethal threat. The plan then commits as a plain move.
                     if (useFormationMove
@@ -632,7 +632,7 @@ namespace TelreVia.Logic
                         useFormationMove = false;
                     }
 
-                    var motherProtectiveMove = motherMelee
+                    var motherProtectiveMove = isMother
                                             && attackTarget != null
                                             && (cand.IsMotherCheckCounterattack
                                                 || ShipLogicAgent.ShouldMotherPrioritizeDefensiveAttack(
@@ -640,7 +640,7 @@ namespace TelreVia.Logic
                     // A mother moves by formation first only when no protective attack or check
                     // counterattack applies. `TryCommitPlan` honours this by trying the move
                     // before the attack.
-                    var motherPrioritizeFormationMove = motherMelee
+                    var motherPrioritizeFormationMove = isMother
                                                      && useFormationMove
                                                      && !motherProtectiveMove
                                                      && !cand.IsMotherCheckCounterattack;
@@ -1058,13 +1058,13 @@ namespace TelreVia.Logic
             if (onePerShip.Count <= k)
                 return new List<Plan>(onePerShip);
 
-            var byOmega = new List<Plan>(onePerShip);
+            var sorted = new List<Plan>(onePerShip);
             // Descending by soft score. `List.Sort` is not stable, so the order among equal scores
             // is not kept. Example: 7 plans with k = 5 keep the 5 highest.
-            byOmega.Sort((a, b) => b.SoftScore.CompareTo(a.SoftScore));
-            if (byOmega.Count > k)
-                byOmega.RemoveRange(k, byOmega.Count - k);
-            return byOmega;
+            sorted.Sort((a, b) => b.SoftScore.CompareTo(a.SoftScore));
+            if (sorted.Count > k)
+                sorted.RemoveRange(k, sorted.Count - k);
+            return sorted;
         }
 
         /// <summary>
@@ -1094,7 +1094,7 @@ namespace TelreVia.Logic
             if (tracker == null || plan?.Cand?.Sector == null) return;
             Vector2Int? trackedFrom = capture.From != null ? capture.From.AxialCoords : plan.Cand.Sector.AxialCoords;
             var trackedTo = GetMovedShipFinalCoords(capture);
-            var passivePlainMove = false;
+            var isMotherProgressMove = false;
             if (!capture.IsAttack && plan.Move != null && match?.GridMap != null)
             {
                 // The first enemy mother found is used, or null if there is none.
@@ -1111,7 +1111,7 @@ namespace TelreVia.Logic
                         }
                     }
                 }
-                passivePlainMove = AgentHardRules.IsMotherProgressMove(plan.Cand.Sector, plan.Move, match.GridMap, mother);
+                isMotherProgressMove = AgentHardRules.IsMotherProgressMove(plan.Cand.Sector, plan.Move, match.GridMap, mother);
             }
             // Only quiet statistical commits count as passive drift for the repeat tracker.
             var passiveDrift = AiTurnQuietStatisticalSoft.IsPassiveQuietCommit(
@@ -1120,7 +1120,7 @@ namespace TelreVia.Logic
                 isCheckResolution,
                 plan.Cand.Agent != null && plan.Cand.Agent.IsSurvivalCritical,
                 plan.Cand.IsOwnHangingPiece,
-                passivePlainMove);
+                isMotherProgressMove);
             tracker.Record(trackedFrom, trackedTo, passiveDrift);
         }
 
@@ -1227,9 +1227,9 @@ namespace TelreVia.Logic
                 var byEval = b.Delta.CompareTo(a.Delta);
                 return byEval != 0 ? byEval : b.SoftScore.CompareTo(a.SoftScore);
             });
-            var o = new List<Plan>(scored.Count);
-            for (var i = 0; i < scored.Count; i++) o.Add(scored[i].Plan);
-            return o;
+            var ordered = new List<Plan>(scored.Count);
+            for (var i = 0; i < scored.Count; i++) ordered.Add(scored[i].Plan);
+            return ordered;
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace TelreVia.Logic
         /// One pair of geometry lists per thread, reused on every call so no lists are allocated
         /// per query. Results are always copied into other lists, so callers never hold these.
         /// </summary>
-        private static readonly ThreadLocal<(List<ILogicSector> r, List<ILogicSector> a)> GeometryScratch =
+        private static readonly ThreadLocal<(List<ILogicSector> reachable, List<ILogicSector> attackable)> GeometryScratch =
             new ThreadLocal<(List<ILogicSector>, List<ILogicSector>)>(() => (new List<ILogicSector>(32), new List<ILogicSector>(16)));
 
         /// <summary>
@@ -68,23 +68,23 @@ namespace TelreVia.Logic
                 return;
             }
 
-            (List<ILogicSector> r, List<ILogicSector> a) geo = GeometryScratch.Value;
-            List<ILogicSector> r = geo.r;
-            List<ILogicSector> a = geo.a;
+            (List<ILogicSector> reachable, List<ILogicSector> attackable) scratch = GeometryScratch.Value;
+            List<ILogicSector> reachable = scratch.reachable;
+            List<ILogicSector> attackable = scratch.attackable;
 
-            MovementRules.FillReachableAndAttackable(sector, gridMap, r, a);
+            MovementRules.FillReachableAndAttackable(sector, gridMap, reachable, attackable);
             // RawGeometry skips every mothership filter and returns the raw reachable and
             // attackable sectors.
             if (mode == LegalMoveFilterMode.RawGeometry)
             {
-                reachableOut.AddRange(r);
-                attackableOut.AddRange(a);
+                reachableOut.AddRange(reachable);
+                attackableOut.AddRange(attackable);
                 return;
             }
 
-            ApplyCommitFilters(sector, motherCheck, actingFaction, allyShips, enemyShips, gridMap, formationAttackBonus, r, a, out List<ILogicSector> fr, out List<ILogicSector> fa);
-            reachableOut.AddRange(fr);
-            attackableOut.AddRange(fa);
+            ApplyCommitFilters(sector, motherCheck, actingFaction, allyShips, enemyShips, gridMap, formationAttackBonus, reachable, attackable, out List<ILogicSector> filteredReachable, out List<ILogicSector> filteredAttackable);
+            reachableOut.AddRange(filteredReachable);
+            attackableOut.AddRange(filteredAttackable);
         }
 
         /// <summary>

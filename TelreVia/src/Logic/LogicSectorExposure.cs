@@ -80,13 +80,13 @@ namespace TelreVia.Logic
 
             // If the grid has no sector at the survivor's coords, the resolution's own sector is
             // marked instead.
-            ILogicSector actor = survivor;
+            ILogicSector survivorOnGrid = survivor;
             if (simulationGrid != null
                 && simulationGrid.TryGetValue(survivor.AxialCoords, out ILogicSector gridSector)
                 && gridSector != null)
-                actor = gridSector;
+                survivorOnGrid = gridSector;
 
-            MarkAfterAttack(actor, actor.ShipFaction, SurvivorClearSkips);
+            MarkAfterAttack(survivorOnGrid, survivorOnGrid.ShipFaction, SurvivorClearSkips);
         }
 
         public static ILogicSector ResolveSurvivorSector(AttackResolution resolution)

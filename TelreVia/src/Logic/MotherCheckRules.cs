@@ -211,14 +211,14 @@ namespace TelreVia.Logic
                         // Both values of the flag are tried. The first that removes this threat
                         // and leaves the mother with no lethal threat is recorded, and the break
                         // keeps it to one attack move per ally and threat.
-                        for (int axisMode = 0; axisMode < 2; axisMode++)
+                        for (int attackMode = 0; attackMode < 2; attackMode++)
                         {
-                            bool isDiagonal = axisMode == 1;
+                            bool remoteAttack = attackMode == 1;
                             var resolution = AttackRules.ResolveAttackSimulation(
                                 allySector,
                                 threat,
                                 gridMap,
-                                isDiagonal,
+                                remoteAttack,
                                 0);
 
                             if (!IsUsefulThreatResolution(resolution, threat))
@@ -228,7 +228,7 @@ namespace TelreVia.Logic
                                 allySector,
                                 threat,
                                 gridMap,
-                                isDiagonal,
+                                remoteAttack,
                                 0);
                             // Removing this threat is not enough. Any other threat, including one
                             // opened up by the attack, must also be gone on the simulated grid.
@@ -427,14 +427,14 @@ namespace TelreVia.Logic
 
             // The attack is allowed if any mode with a valid resolution leaves the mother safe. If
             // neither mode is valid, the target is rejected.
-            for (int axisMode = 0; axisMode < 2; axisMode++)
+            for (int attackMode = 0; attackMode < 2; attackMode++)
             {
-                bool isDiagonal = axisMode == 1;
+                bool remoteAttack = attackMode == 1;
                 var resolution = AttackRules.ResolveAttackSimulation(
                     attackerSector,
                     targetSector,
                     gridMap,
-                    isDiagonal,
+                    remoteAttack,
                     formationAttackBonus);
                 if (!resolution.IsValid)
                     continue;
@@ -443,7 +443,7 @@ namespace TelreVia.Logic
                     attackerSector,
                     targetSector,
                     gridMap,
-                    isDiagonal,
+                    remoteAttack,
                     formationAttackBonus);
                 if (IsMotherSafeAfterSimulation(motherSector, defendingFaction, simulationGrid))
                     return true;
@@ -575,14 +575,14 @@ namespace TelreVia.Logic
             IReadOnlyDictionary<Vector2Int, ILogicSector> gridMap,
             int formationAttackBonus)
         {
-            for (int axisMode = 0; axisMode < 2; axisMode++)
+            for (int attackMode = 0; attackMode < 2; attackMode++)
             {
-                bool isDiagonal = axisMode == 1;
+                bool remoteAttack = attackMode == 1;
                 var resolution = AttackRules.ResolveAttackSimulation(
                     motherSector,
                     threat,
                     gridMap,
-                    isDiagonal,
+                    remoteAttack,
                     formationAttackBonus);
                 if (!IsUsefulThreatResolution(resolution, threat))
                     continue;
@@ -591,7 +591,7 @@ namespace TelreVia.Logic
                     motherSector,
                     threat,
                     gridMap,
-                    isDiagonal,
+                    remoteAttack,
                     formationAttackBonus);
                 if (IsMotherSafeAfterSimulation(motherSector, defendingFaction, simulationGrid))
                     return true;

@@ -143,7 +143,7 @@ namespace TelreVia.Logic
                 {
                     // Planet data is fetched whether or not it exists. Only its canJump is used,
                     // and only for an empty sector.
-                    candidate.GetPlanetData(out PlanetData pdSnap);
+                    candidate.GetPlanetData(out PlanetData planetData);
                     if (!occupied
                         && candidate.CelestialBodyInSector == CelestialBodyType.Asteroids)
                     {
@@ -162,7 +162,7 @@ namespace TelreVia.Logic
                         // Other celestial sectors, and occupied asteroid sectors, are never
                         // reachable. A jumper passes one only if it holds a ship or its planet
                         // allows jumping.
-                        if (!shipData.canJumpObstacles || (!occupied && !pdSnap.canJump))
+                        if (!shipData.canJumpObstacles || (!occupied && !planetData.canJump))
                             break;
                         ApplyStarSlingshotBonus(selectedSector, candidate, vertical, ref maxSteps);
                     }

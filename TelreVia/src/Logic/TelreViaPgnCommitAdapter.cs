@@ -42,9 +42,9 @@ namespace TelreVia.Logic
             }
 
             bool isAttack = result.IsAttack;
-            // The void flag is read from the match state when the event fires, not from the commit
+            // The check flag is read from the match state when the event fires, not from the commit
             // result.
-            bool voidTriggered = match.IsMotherCheckActive;
+            bool opponentInCheckAfter = match.IsMotherCheckActive;
             // A commit is also recorded as checkmate when the game has ended with a victory
             // outcome, even without the mate flag on the result.
             bool checkmate = result.IsMotherCheckmate || (match.GameEnded && match.VictoryOutcome.HasValue);
@@ -57,7 +57,7 @@ namespace TelreVia.Logic
                 context.PgnTargetShipType,
                 result,
                 isFormation: IsFormationCommit(result),
-                opponentInCheckAfter: voidTriggered,
+                opponentInCheckAfter: opponentInCheckAfter,
                 mateOrMotherDestroyedByPly: checkmate);
 
             return true;
