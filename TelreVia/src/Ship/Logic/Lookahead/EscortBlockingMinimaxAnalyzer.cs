@@ -600,14 +600,14 @@ namespace TelreVia.Ship.Logic.Lookahead
 
             for (int c = 0; c < candidates.Count; c++)
             {
-                ILogicSector horse = candidates[c];
-                if (horse == null || horse.ShipInSector == ShipType.None)
+                ILogicSector actor = candidates[c];
+                if (actor == null || actor.ShipInSector == ShipType.None)
                 {
                     continue;
                 }
 
                 LegalMoveFilter.GetMovesInto(
-                    horse,
+                    actor,
                     grid,
                     sideToMove,
                     ownScratch,
@@ -655,7 +655,7 @@ namespace TelreVia.Ship.Logic.Lookahead
 
                     (AttackResolution resolution, bool remoteAttack) =
                         EnemyThreatLookahead.SelectBestAttackResolution(
-                            horse,
+                            actor,
                             target,
                             grid,
                             state.Parameters);
@@ -670,7 +670,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                     // drives the Forced verdict.
                     if (isMaximizing && targetIsBlockingEscort)
                     {
-                        certainKill = AttackScoring.IsCertainKillTarget(horse, target, grid);
+                        certainKill = AttackScoring.IsCertainKillTarget(actor, target, grid);
                     }
 
                     // Priority tiers: certain kill 20000, other escort hit 5000, mother +1000,
@@ -698,13 +698,13 @@ namespace TelreVia.Ship.Logic.Lookahead
 
                     actions.Add(new EscortAction
                     {
-                        Actor = horse,
+                        Actor = actor,
                         IsAttack = true,
                         TargetOrDestination = target,
                         RemoteAttack = remoteAttack,
                         Resolution = resolution,
                         Priority = priority,
-                        Summary = $"{horse.ShipFaction}/{horse.ShipInSector}@{horse.AxialCoords} " +
+                        Summary = $"{actor.ShipFaction}/{actor.ShipInSector}@{actor.AxialCoords} " +
                                   $"atk→{target.ShipInSector}@{target.AxialCoords}",
                         CertainBlockingEscortKill = certainKill
                     });
@@ -718,7 +718,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                         continue;
                     }
 
-                    int fromDist = MinDistanceToBlocking(horse.AxialCoords, grid, state);
+                    int fromDist = MinDistanceToBlocking(actor.AxialCoords, grid, state);
                     int toDist = MinDistanceToBlocking(empty.AxialCoords, grid, state);
 
                     // The acting side only considers moves that strictly close on the nearest live
@@ -731,8 +731,8 @@ namespace TelreVia.Ship.Logic.Lookahead
                     // Enemy ships other than the mother or an escort must approach an escort,
                     // unless none is left (distance 99).
                     if (!isMaximizing &&
-                        horse.ShipInSector != ShipType.Mother &&
-                        !state.BlockingEscortCoords.Contains(horse.AxialCoords) &&
+                        actor.ShipInSector != ShipType.Mother &&
+                        !state.BlockingEscortCoords.Contains(actor.AxialCoords) &&
                         toDist >= fromDist &&
                         fromDist < 99)
                     {
@@ -747,13 +747,13 @@ namespace TelreVia.Ship.Logic.Lookahead
 
                     actions.Add(new EscortAction
                     {
-                        Actor = horse,
+                        Actor = actor,
                         IsAttack = false,
                         TargetOrDestination = empty,
                         RemoteAttack = false,
                         Resolution = default,
                         Priority = priority,
-                        Summary = $"{horse.ShipFaction}/{horse.ShipInSector}@{horse.AxialCoords} " +
+                        Summary = $"{actor.ShipFaction}/{actor.ShipInSector}@{actor.AxialCoords} " +
                                   $"move→{empty.AxialCoords}",
                         CertainBlockingEscortKill = false
                     });

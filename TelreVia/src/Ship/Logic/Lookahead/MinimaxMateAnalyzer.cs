@@ -316,18 +316,18 @@ namespace TelreVia.Ship.Logic.Lookahead
             if (objective == null || objective.ShipInSector != ShipType.Mother)
                 return ScoreMate - (state.RootDepth - remainingDepth);
 
-            Dictionary<Vector2Int, ILogicSector> defenderFaction = SimulationGridBuilder.BuildFactionPositions(
+            Dictionary<Vector2Int, ILogicSector> defenderPositions = SimulationGridBuilder.BuildFactionPositions(
                 grid,
                 state.ObjectiveFaction);
-            Dictionary<Vector2Int, ILogicSector> enemyFaction = SimulationGridBuilder.BuildFactionPositions(
+            Dictionary<Vector2Int, ILogicSector> attackerPositions = SimulationGridBuilder.BuildFactionPositions(
                 grid,
                 SimulationGridBuilder.OppositeFaction(state.ObjectiveFaction));
 
             MotherCheckResult mateState = MotherCheckRules.Evaluate(
                 state.ObjectiveFaction,
                 grid,
-                defenderFaction,
-                enemyFaction);
+                defenderPositions,
+                attackerPositions);
 
             // Checkmate scores 900 minus the plies played, which is below any capture (about 1000)
             // and above MateForceThreshold (800) for every depth up to the clamp of 5.
@@ -360,18 +360,18 @@ namespace TelreVia.Ship.Logic.Lookahead
             if (objective == null || objective.ShipInSector != ShipType.Mother)
                 return ScoreMate;
 
-            Dictionary<Vector2Int, ILogicSector> defenderFaction = SimulationGridBuilder.BuildFactionPositions(
+            Dictionary<Vector2Int, ILogicSector> defenderPositions = SimulationGridBuilder.BuildFactionPositions(
                 grid,
                 state.ObjectiveFaction);
-            Dictionary<Vector2Int, ILogicSector> enemyFaction = SimulationGridBuilder.BuildFactionPositions(
+            Dictionary<Vector2Int, ILogicSector> attackerPositions = SimulationGridBuilder.BuildFactionPositions(
                 grid,
                 SimulationGridBuilder.OppositeFaction(state.ObjectiveFaction));
 
             MotherCheckResult mateState = MotherCheckRules.Evaluate(
                 state.ObjectiveFaction,
                 grid,
-                defenderFaction,
-                enemyFaction);
+                defenderPositions,
+                attackerPositions);
 
             if (mateState != null && mateState.State == MotherCheckState.Checkmate)
                 return ScoreCheckmate;
@@ -380,8 +380,8 @@ namespace TelreVia.Ship.Logic.Lookahead
             int escapeMoves = MotherCheckRules.GetMotherEscapeMoves(
                 objective,
                 state.ObjectiveFaction,
-                defenderFaction,
-                enemyFaction,
+                defenderPositions,
+                attackerPositions,
                 grid).Count;
 
             // Worked example: 2 escape moves, nearest executor 3 hexes away, 1 escort, and in
@@ -485,7 +485,7 @@ namespace TelreVia.Ship.Logic.Lookahead
         // Acciones candidatas (filtro estructural + ordenación)
         // ---------------------------------------------------------------------
 
-        private static readonly ThreadLocal<(List<ILogicSector> reach, List<ILogicSector> attack, Dictionary<Vector2Int, ILogicSector> atk, Dictionary<Vector2Int, ILogicSector> def)> MoveHotScratch =
+        private static readonly ThreadLocal<(List<ILogicSector> reach, List<ILogicSector> attack, Dictionary<Vector2Int, ILogicSector> ownScratch, Dictionary<Vector2Int, ILogicSector> foeScratch)> MoveHotScratch =
             new ThreadLocal<(List<ILogicSector>, List<ILogicSector>, Dictionary<Vector2Int, ILogicSector>, Dictionary<Vector2Int, ILogicSector>)>(
                 () => (
                     new List<ILogicSector>(32),
@@ -534,10 +534,10 @@ namespace TelreVia.Ship.Logic.Lookahead
                 }
             }
 
-            (List<ILogicSector> reachMoves, List<ILogicSector> attackMoves, Dictionary<Vector2Int, ILogicSector> atk, Dictionary<Vector2Int, ILogicSector> def) =
+            (List<ILogicSector> reachMoves, List<ILogicSector> attackMoves, Dictionary<Vector2Int, ILogicSector> ownScratch, Dictionary<Vector2Int, ILogicSector> foeScratch) =
                 MoveHotScratch.Value;
-            SimulationGridBuilder.FillFactionPositions(grid, movingFaction, atk);
-            SimulationGridBuilder.FillFactionPositions(grid, SimulationGridBuilder.OppositeFaction(movingFaction), def);
+            SimulationGridBuilder.FillFactionPositions(grid, movingFaction, ownScratch);
+            SimulationGridBuilder.FillFactionPositions(grid, SimulationGridBuilder.OppositeFaction(movingFaction), foeScratch);
 
             for (int ci = 0; ci < candidates.Count; ci++)
             {
@@ -551,8 +551,8 @@ namespace TelreVia.Ship.Logic.Lookahead
                     actor,
                     grid,
                     movingFaction,
-                    atk,
-                    def,
+                    ownScratch,
+                    foeScratch,
                     null,
                     minInfluenceForDrone,
                     state.MoveFilterMode,
@@ -568,7 +568,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                     if (!IsAttackRelevant(actor, target, objective, grid, isMaximizing))
                         continue;
 
-                    (AttackResolution resolution, bool remone) = EnemyThreatLookahead.SelectBestAttackResolution(
+                    (AttackResolution resolution, bool remoteAttack) = EnemyThreatLookahead.SelectBestAttackResolution(
                         actor,
                         target,
                         grid,
@@ -586,7 +586,7 @@ namespace TelreVia.Ship.Logic.Lookahead
                         Actor = actor,
                         IsAttack = true,
                         TargetOrDestination = target,
-                        RemoteAttack = remone,
+                        RemoteAttack = remoteAttack,
                         Resolution = resolution,
                         Priority = ScoreAttackPriority(actor, target, objective, grid, immediateMate, isMaximizing),
                         Summary = $"{actor.ShipFaction}/{actor.ShipInSector}@{actor.AxialCoords} " +

@@ -60,7 +60,7 @@ namespace TelreVia.Ship.Logic.Policy
             }
 
             // This resolution takes the known enemy positions into account.
-            var (resolution, sameZoneRetaliation) = EnemyThreatLookahead.SelectBestAttackResolution(
+            var (resolution, remoteAttack) = EnemyThreatLookahead.SelectBestAttackResolution(
                 attacker,
                 target,
                 gridMap,
@@ -77,7 +77,7 @@ namespace TelreVia.Ship.Logic.Policy
                 target,
                 gridMap,
                 resolution,
-                sameZoneRetaliation);
+                remoteAttack);
             if (gridAfter == null)
             {
                 return false;
@@ -239,7 +239,7 @@ namespace TelreVia.Ship.Logic.Policy
         {
             // No enemy positions are passed, so the resolution is chosen without them, unlike in
             // the sterility test.
-            var (resolution, sameZoneRetaliation) = EnemyThreatLookahead.SelectBestAttackResolution(
+            var (resolution, remoteAttack) = EnemyThreatLookahead.SelectBestAttackResolution(
                 attacker,
                 target,
                 gridMap,
@@ -256,13 +256,13 @@ namespace TelreVia.Ship.Logic.Policy
                 target,
                 gridMap,
                 resolution,
-                sameZoneRetaliation);
+                remoteAttack);
             if (gridAfter == null)
             {
                 return false;
             }
 
-            var attackingFaction = SimulationGridBuilder.BuildFactionPositions(gridAfter, attacker.ShipFaction);
+            var attackerPositions = SimulationGridBuilder.BuildFactionPositions(gridAfter, attacker.ShipFaction);
             var enemyCoords = enemyMother.AxialCoords;
             // A destroyed Mother counts as check.
             if (resolution.Outcome == AttackOutcomeKind.TargetDestroyed &&
@@ -281,7 +281,7 @@ namespace TelreVia.Ship.Logic.Policy
 
             return MotherCheckRules.HasLethalThreatToMother(
                 checkedMotherSector,
-                attackingFaction,
+                attackerPositions,
                 gridAfter);
         }
 
@@ -298,7 +298,7 @@ namespace TelreVia.Ship.Logic.Policy
                 destination,
                 gridMap,
                 hypothetical);
-            var attackingFaction = SimulationGridBuilder.BuildFactionPositions(gridAfter, shipSector.ShipFaction);
+            var attackerPositions = SimulationGridBuilder.BuildFactionPositions(gridAfter, shipSector.ShipFaction);
             // Unlike the strike forecast, a Mother missing from its sector gives false here.
             if (!gridAfter.TryGetValue(enemyMother.AxialCoords, out var checkedMotherSector)
                 || checkedMotherSector.ShipInSector != ShipType.Mother)
@@ -306,7 +306,7 @@ namespace TelreVia.Ship.Logic.Policy
                 return false;
             }
 
-            return MotherCheckRules.HasLethalThreatToMother(checkedMotherSector, attackingFaction, gridAfter);
+            return MotherCheckRules.HasLethalThreatToMother(checkedMotherSector, attackerPositions, gridAfter);
         }
 
         /// <summary>True until the opening is left (sticky flag set by callers) or classic signs break.</summary>

@@ -424,13 +424,13 @@ namespace TelreVia.Ship.Logic.Policy
             if (!AttackScoring.IsCertainKillTarget(attackerSector, targetSector, gridMap, formationAttackBonus))
                 return false;
 
-            (AttackResolution attackResolution, bool terminalOnTarget) =
+            (AttackResolution attackResolution, bool remoteAttack) =
                 EnemyThreatLookahead.SelectBestAttackResolution(
                     attackerSector, targetSector, gridMap, parameters, formationAttackBonus, enemyPositions);
             if (!attackResolution.IsValid)
                 return false;
             if (!EnemyThreatLookahead.WouldAttackerDieAfterResolution(
-                    attackerSector, targetSector, gridMap, enemyPositions, attackResolution, terminalOnTarget, parameters))
+                    attackerSector, targetSector, gridMap, enemyPositions, attackResolution, remoteAttack, parameters))
                 return false;
 
             return MaterialBalanceEvaluator.ComputeExchangeGapDelta(
@@ -507,12 +507,12 @@ namespace TelreVia.Ship.Logic.Policy
             ShipLogicAgentParameters parameters)
         {
             int formationBonus = AttackRules.GetPotentialFormationAttackBonus(attacker, gridMap);
-            (AttackResolution attackResolution, bool terminalOnTarget) =
+            (AttackResolution attackResolution, bool remoteAttack) =
                 EnemyThreatLookahead.SelectBestAttackResolution(
                     attacker, defender, gridMap, parameters, formationBonus);
             if (!attackResolution.IsValid)
                 return false;
-            if (!AttackScoring.IsMeleeCaptureDefended(attacker, defender, gridMap, attackResolution, terminalOnTarget))
+            if (!AttackScoring.IsMeleeCaptureDefended(attacker, defender, gridMap, attackResolution, remoteAttack))
                 return false;
 
             int attackerValue = ShipLogicAgent.GetEffectiveInternalValue(attacker, gridMap, parameters);

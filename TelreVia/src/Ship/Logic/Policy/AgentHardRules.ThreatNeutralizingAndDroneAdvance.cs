@@ -120,7 +120,7 @@ namespace TelreVia.Ship.Logic.Policy
                 rankedMoves.Sort((a, b) => a.Rank.CompareTo(b.Rank));
                 int moveProbeCount = Mathf.Min(8, rankedMoves.Count);
                 // Created once before the loop and shared by every probe.
-                AllyExposureAfterMoveGuard.BeforeCache hyperCache =
+                AllyExposureAfterMoveGuard.BeforeCache beforeCache =
                     AllyExposureAfterMoveGuard.BeforeCache.Create(
                         shipSector.ShipFaction, null, gridMap, enemyPositions, parameters);
                 for (int i = 0; i < moveProbeCount; i++)
@@ -129,7 +129,7 @@ namespace TelreVia.Ship.Logic.Policy
                     // Destinations rejected here still use up one of the eight probe slots, so a
                     // move ranked ninth is never tried, even when every earlier one was rejected.
                     if (AllyExposureAfterMoveGuard.ShouldRejectMoveDestinationUnlessMate(
-                            shipSector, dest, gridMap, enemyPositions, parameters, hyperCache))
+                            shipSector, dest, gridMap, enemyPositions, parameters, beforeCache))
                     {
                         continue;
                     }
@@ -304,7 +304,7 @@ namespace TelreVia.Ship.Logic.Policy
         {
             if (isAttack)
             {
-                (AttackResolution bestResolution, bool ignore) = EnemyThreatLookahead.SelectBestAttackResolution(
+                (AttackResolution bestResolution, bool remoteAttack) = EnemyThreatLookahead.SelectBestAttackResolution(
                     shipSector,
                     actionSector,
                     gridMap,
@@ -323,7 +323,7 @@ namespace TelreVia.Ship.Logic.Policy
                     actionSector,
                     gridMap,
                     bestResolution,
-                    ignore);
+                    remoteAttack);
             }
 
             HeadlessLogicSector defender = SimulationGridBuilder.CreateHypotheticalDefender(shipSector, actionSector);
@@ -484,7 +484,7 @@ namespace TelreVia.Ship.Logic.Policy
                         continue;
                     }
 
-                    (AttackResolution bestResolution, bool ignoreHeroicBonus) =
+                    (AttackResolution bestResolution, bool remoteAttack) =
                         EnemyThreatLookahead.SelectBestAttackResolution(
                             actor,
                             target,
@@ -503,7 +503,7 @@ namespace TelreVia.Ship.Logic.Policy
                             target,
                             gridMap,
                             bestResolution,
-                            ignoreHeroicBonus);
+                            remoteAttack);
                     if (gridAfter == null)
                     {
                         continue;
@@ -937,7 +937,7 @@ namespace TelreVia.Ship.Logic.Policy
             int bestGeometricScore = int.MinValue;
 
             // Built once, so every destination check reuses the same pre-move state.
-            AllyExposureAfterMoveGuard.BeforeCache progressHyperCache =
+            AllyExposureAfterMoveGuard.BeforeCache beforeCache =
                 AllyExposureAfterMoveGuard.BeforeCache.Create(
                     shipSector.ShipFaction, null, gridMap, enemyPositions, parameters);
 
@@ -981,7 +981,7 @@ namespace TelreVia.Ship.Logic.Policy
                         gridMap,
                         enemyPositions,
                         parameters,
-                        progressHyperCache))
+                        beforeCache))
                 {
                     continue;
                 }

@@ -768,14 +768,14 @@ namespace TelreVia.Ship.Logic.Policy
                     var ownMotherBeforeMove = MotherDefenseEvaluator.FindOwnMotherSector(
                         shipSector.ShipFaction,
                         gridMap);
-                    bool defendsMotherNow = ownMotherBeforeMove != null
+                    bool shipIsOwnMother = ownMotherBeforeMove != null
                         && shipSector.AxialCoords == ownMotherBeforeMove.AxialCoords;
                     ILogicSector escapeMove = null;
                     bool hasEscapeMove = false;
                     // A ship on the own mother's hex tries the line's move first, then a move
                     // removing the threat, then a generic defend move. Any other ship can only
                     // intercept.
-                    if (defendsMotherNow)
+                    if (shipIsOwnMother)
                     {
                         if (TryMatchDefenseLineMove(
                                 shipSector,

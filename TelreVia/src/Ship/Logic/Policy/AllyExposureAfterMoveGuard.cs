@@ -600,10 +600,10 @@ namespace TelreVia.Ship.Logic.Policy
 				// it, with no own ship able to certainly kill that enemy back. For example, ally
 				// 300 and enemy 200: hanging if undefended. Any other certain kill only marks soft
 				// exposure.
-				bool enemyGtEq = allyIv >= enemyIv;
+				bool allyWorthAtLeastEnemy = allyIv >= enemyIv;
 				// Once a hit is seen, enemies worth more than the ally cannot change the result
 				// and are not checked.
-				if (enemyGtEq || !seenHit)
+				if (allyWorthAtLeastEnemy || !seenHit)
 				{
 					if (!CanCertainKillFrom(enemy, ally, gridMap))
 					{
@@ -611,7 +611,7 @@ namespace TelreVia.Ship.Logic.Policy
 					}
 
 					seenHit = true;
-					if (enemyGtEq &&
+					if (allyWorthAtLeastEnemy &&
 						!IsAllyDefendedAgainstAttacker(
 							ally,
 							enemy,

@@ -35,7 +35,7 @@ namespace TelreVia.Ship.Logic.Policy
                 return false;
 
             // Usa enemyPositions se fornito (sets già pronti per turno), altrimenti li ricalcola
-            IReadOnlyDictionary<Vector2Int, ILogicSector> enemyFaction = enemyPositions
+            IReadOnlyDictionary<Vector2Int, ILogicSector> resolvedEnemyPositions = enemyPositions
                 ?? SimulationGridBuilder.BuildFactionPositions(
                     gridMap,
                     SimulationGridBuilder.OppositeFaction(shipSector.ShipFaction));
@@ -43,7 +43,7 @@ namespace TelreVia.Ship.Logic.Policy
             // The checkmate exception is evaluated only after a capture is confirmed, because it
             // builds a full hypothetical grid.
             bool destroyed = EnemyThreatLookahead.WouldBeDestroyedByEnemyNextTurn(
-                shipSector, destination, gridMap, enemyFaction, parameters);
+                shipSector, destination, gridMap, resolvedEnemyPositions, parameters);
             if (destroyed == false)
                 return false;
             // Eccezione: se questa mossa consegna matto alla Mother avversaria, vale il rischio.
@@ -97,8 +97,8 @@ namespace TelreVia.Ship.Logic.Policy
             IReadOnlyDictionary<Vector2Int, ILogicSector> enemyPos = SimulationGridBuilder.BuildFactionPositions(after, enemyFaction);
             IReadOnlyDictionary<Vector2Int, ILogicSector> defenderPos =
                 SimulationGridBuilder.BuildFactionPositions(after, shipSector.ShipFaction);
-            var af = MotherCheckRules.Evaluate(enemyFaction, after, enemyPos, defenderPos);
-            return af.State == MotherCheckState.Checkmate;
+            var checkResult = MotherCheckRules.Evaluate(enemyFaction, after, enemyPos, defenderPos);
+            return checkResult.State == MotherCheckState.Checkmate;
         }
     }
 }

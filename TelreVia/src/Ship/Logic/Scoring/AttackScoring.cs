@@ -1195,19 +1195,19 @@ namespace TelreVia.Ship.Logic.Scoring
             }
 
             // These three flags are only ever true when the target is a Mother.
-            bool resolvedMianKillsMother = motherTargetCaptured
+            bool selectedAttackKillsMother = motherTargetCaptured
                                            && selection.Outcome
                                            == AttackOutcomeKind.TargetDestroyed;
-            bool resolvedMianSacrificesEscort = motherTargetCaptured
+            bool selectedAttackSacrificesEscort = motherTargetCaptured
                                                 && selection.Outcome
                                                 == AttackOutcomeKind.EscortSacrificed;
-            bool resolvedMianFails = motherTargetCaptured
+            bool selectedMotherAttackFails = motherTargetCaptured
                                      && (selection.Outcome
                                          == AttackOutcomeKind.SurvivedNoKnockback
                                          || selection.Outcome
                                          == AttackOutcomeKind.MotherCounterAttack);
             // The flagship bonus applies only when no Mother kill bonus was added.
-            if (resolvedMianKillsMother)
+            if (selectedAttackKillsMother)
             {
                 resolvedSelectionScore += parameters.AttackMotherPriorityBonus;
             }
@@ -1217,7 +1217,7 @@ namespace TelreVia.Ship.Logic.Scoring
             }
 
             bool isKillOutcome = selection.Outcome == AttackOutcomeKind.TargetDestroyed
-                                  || resolvedMianSacrificesEscort;
+                                  || selectedAttackSacrificesEscort;
             // Mothers are excluded here as well as inside IsFreeCaptureTarget.
             bool isFreeCaptureTarget = !motherTargetCaptured
                                        && isKillOutcome
@@ -1234,7 +1234,7 @@ namespace TelreVia.Ship.Logic.Scoring
                 // When an escort is sacrificed, the victim value is the destroyed escort's base
                 // internal value, not the Mother's. It is 0 when the destroyed ship or its data is
                 // missing.
-                int victimInternalValue = resolvedMianSacrificesEscort
+                int victimInternalValue = selectedAttackSacrificesEscort
                     ? (selection.DestroyedShip.HasValue
                         && selection.DestroyedShip.Value.Sector != null
                         && selection.DestroyedShip.Value.Sector.GetShipData(
@@ -1259,7 +1259,7 @@ namespace TelreVia.Ship.Logic.Scoring
                 }
                 else if (!isFreeCaptureTarget
                          && !motherTargetCaptured
-                         && !resolvedMianSacrificesEscort
+                         && !selectedAttackSacrificesEscort
                          && !attackerIsMother
                          && netTradeValue < parameters.AcceptableSacrificeNetThreshold
                          && parameters.NetTradeValueWeight > 0)
@@ -1274,7 +1274,7 @@ namespace TelreVia.Ship.Logic.Scoring
 
             // A Mother attack that leaves the Mother standing, or triggers her counterattack, is
             // penalised.
-            if (resolvedMianFails)
+            if (selectedMotherAttackFails)
             {
                 resolvedSelectionScore -= parameters.MotherProtectedAttackPenalty;
             }
@@ -1369,7 +1369,7 @@ namespace TelreVia.Ship.Logic.Scoring
                     {
                         // !chooseCloseAttack is the remote-attack flag for the mode that was
                         // actually selected.
-                        bool sacrificingCloseLineDeliversCheckmate =
+                        bool selectedAttackDeliversCheckmate =
                             EnemyThreatLookahead.WouldAttackDeliverCheckmateToEnemyMother(
                                 attackerSector,
                                 targetSector,
@@ -1377,7 +1377,7 @@ namespace TelreVia.Ship.Logic.Scoring
                                 selection,
                                 !chooseCloseAttack);
 
-                        if (sacrificingCloseLineDeliversCheckmate)
+                        if (selectedAttackDeliversCheckmate)
                         {
                             return resolvedSelectionScore;
                         }
