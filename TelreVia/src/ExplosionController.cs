@@ -44,13 +44,13 @@ public class ExplosionController : MonoBehaviour
         OnExplosion?.Invoke(scalatoDuration);
 
         AudioSource[] allAudioSources = GetComponentsInChildren<AudioSource>();
-        foreach (AudioSource ps in allAudioSources)
+        foreach (AudioSource audioSource in allAudioSources)
         {
-            ps.volume = scalatoVolume;
+            audioSource.volume = scalatoVolume;
             // Larger explosions sound lower: size 1 gives pitch 1.1, size 2 gives 1.0, clamped to
             // 0.5–1.5.
-            ps.pitch = Mathf.Clamp(1.2f - scalatoSize * 0.1f, 0.5f, 1.5f);
-            ps.Play();
+            audioSource.pitch = Mathf.Clamp(1.2f - scalatoSize * 0.1f, 0.5f, 1.5f);
+            audioSource.Play();
         }
 
         transform.localScale = Vector3.one * scalatoSize;

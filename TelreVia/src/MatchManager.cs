@@ -703,12 +703,12 @@ namespace TelreVia
                 // SwitchTurn may return an empty list, for example when the game has ended or the
                 // check gate stops it. Nulls are removed, and an empty result is reported as null
                 // rather than as an empty list.
-                var flippedSector = SwitchTurn()?.Where(s => s != null).ToList();
+                var clearedEndTurn = SwitchTurn()?.Where(s => s != null).ToList();
                 var cr = new MatchCommitResult(
                     TargetCommitKind.MoveCommitted,
                     null,
                     clearedSectors.Count > 0 ? clearedSectors : null,
-                    flippedSector is { Count: > 0 } ? flippedSector : null,
+                    clearedEndTurn is { Count: > 0 } ? clearedEndTurn : null,
                     null, null,
                     false,
                     false,
@@ -885,12 +885,12 @@ namespace TelreVia
                     return new MatchCommitResult(TargetCommitKind.None);
                 }
 
-                var flippedSector = SwitchTurn()?.Where(s => s != null).ToList();
+                var clearedEndTurn = SwitchTurn()?.Where(s => s != null).ToList();
                 var cr = MatchCommitResult.FromAttackResolution(
                     attackResolution,
                     ResolvePresentationSecondarySector(attackResolution.SecondarySector),
                     clearedSectors.Count > 0 ? clearedSectors : null,
-                    flippedSector is { Count: > 0 } ? flippedSector : null,
+                    clearedEndTurn is { Count: > 0 } ? clearedEndTurn : null,
                     attackerAdvanced: attackerMovedIntoTarget,
                     promotionSector: promoOnLeaderDestination,
                     promotedShipType: promotedShipType,
@@ -1186,7 +1186,7 @@ namespace TelreVia
                     ClearSelection();
                     return new List<ILogicSector>();
                 }
-                var sectorsForcedToMove = _hazardStayTracker.ResolveEndTurnSurvivalLimit(
+                var destroyedHazardSectors = _hazardStayTracker.ResolveEndTurnSurvivalLimit(
                     endingFaction,
                     GridMap,
                     RemoveShipFromDictionaries,
@@ -1204,7 +1204,7 @@ namespace TelreVia
                 // position is then not recorded for repetition.
                 if (!GameEnded)
                     RecordAndCheckThreefoldRepetition();
-                return sectorsForcedToMove;
+                return destroyedHazardSectors;
             }
 
             /// <summary>

@@ -41,7 +41,7 @@ namespace TelreVia.Audio
         /// </summary>
         private void OnEnable()
         {
-            Animations.OnBlackHole += BlahHole_OnSpaghetti;
+            Animations.OnBlackHole += BlackHole_OnSpaghetti;
             
             Animations.OnMoveStart += Ship_OnMoveStart;
             Animations.OnMoveStop += Ship_OnEngineStop;
@@ -51,7 +51,7 @@ namespace TelreVia.Audio
 
         private void OnDisable()
         {
-            Animations.OnBlackHole -= BlahHole_OnSpaghetti;
+            Animations.OnBlackHole -= BlackHole_OnSpaghetti;
             
             Animations.OnMoveStart -= Ship_OnMoveStart;
             Animations.OnMoveStop -= Ship_OnEngineStop;
@@ -61,7 +61,7 @@ namespace TelreVia.Audio
         
         /// GENERALI
 
-        void BlahHole_OnSpaghetti()
+        void BlackHole_OnSpaghetti()
         {
             PlayRandomSound(_soundsCollectionSO.BlackHole);
         }

@@ -70,7 +70,7 @@ namespace TelreVia.Grid
             bool isChosen)
         {
             // A null sector gives ship type 0, coordinate "?" and iv 0.
-            int ivInt = sector != null ? (int)sector.ShipInSector : 0;
+            ShipType shipType = sector != null ? sector.ShipInSector : ShipType.None;
             string coord = sector != null ? sector.CoordinateScacchistica : "?";
             int iv = 0;
             // iv stays 0 when the sector yields no ship data.
@@ -80,7 +80,7 @@ namespace TelreVia.Grid
             }
 
             return new ShipSnap(
-                (ShipType)ivInt,
+                shipType,
                 coord,
                 iv,
                 hanging,

@@ -436,8 +436,8 @@ namespace TelreVia.Grid
 
             // Any faction other than Red is stored in the Blue map.
             if (faction == Faction.Red)
-                _shipPositionsRed[new Vector2Int(sector.AxialCoords.x, sector.AxialCoords.y)] = sector;
-            else _shipPositionsBlue[new Vector2Int(sector.AxialCoords.x, sector.AxialCoords.y)] = sector;
+                _shipPositionsRed[sector.AxialCoords] = sector;
+            else _shipPositionsBlue[sector.AxialCoords] = sector;
         }
 
         /// <summary>
@@ -447,11 +447,11 @@ namespace TelreVia.Grid
         /// </summary>
         public void RotateAllPlanets(float rotationZ)
         {
-            foreach (var sectorData in _celestialBodyPositions.Values)
+            foreach (var celestialSector in _celestialBodyPositions.Values)
             {
-                if (sectorData.CelestialBodyInSector != CelestialBodyType.None)
+                if (celestialSector.CelestialBodyInSector != CelestialBodyType.None)
                 {
-                    if (sectorData is SectorPrefab sector)
+                    if (celestialSector is SectorPrefab sector)
                     {
                         foreach (Transform child in sector.transform)
                         {

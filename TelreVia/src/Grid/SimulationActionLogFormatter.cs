@@ -295,14 +295,14 @@ namespace TelreVia.Grid
             if (!result.HasPromotion) return;
             // Counts the main promotion plus any additional sectors. A null list counts as 0, and
             // two additional sectors print " x3".
-            int extra = 1 + (result.AdditionalPromotionSectors?.Count ?? 0);
+            int promotionCount = 1 + (result.AdditionalPromotionSectors?.Count ?? 0);
             sb.Append(" | promozione ");
             // The source label is always Drone, whatever type actually promoted.
             sb.Append(ShipTypeLabel(ShipType.Drone));
             sb.Append("→");
             sb.Append(ShipTypeLabel(result.PromotedShipType));
-            if (extra > 1)
-                sb.Append($" x{extra}");
+            if (promotionCount > 1)
+                sb.Append($" x{promotionCount}");
         }
 
         private static void AppendFormationTransfers(StringBuilder sb, MatchCommitResult result)

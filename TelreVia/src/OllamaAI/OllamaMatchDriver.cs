@@ -212,10 +212,10 @@ namespace TelreVia.OllamaAI
 
             // At least two messages after the system prompt are kept. With maxHistoryMessages 6,
             // keep is 7: the system prompt plus the six newest messages.
-            int maxTurns = Mathf.Max(2, _settings.maxHistoryMessages);
+            int maxMessages = Mathf.Max(2, _settings.maxHistoryMessages);
             // history = [system, user, assistant, user, assistant, ...]
-            // Keep system + maxTurns messages after trimming.
-            int keep = 1 + maxTurns;
+            // Keep system + maxMessages messages after trimming.
+            int keep = 1 + maxMessages;
             // Index 0 holds the system prompt and is never removed. Older messages go one at a
             // time from index 1, whatever their role.
             while (_chatHistory.Count > keep)

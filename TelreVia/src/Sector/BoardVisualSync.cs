@@ -69,11 +69,11 @@ namespace TelreVia.Sector
             // These are built before any visual moves, because pending transfers capture the
             // current source visuals. The clears and melee transfers below set those views to
             // null.
-            var clearedEndTurnSet = BuildClearedSectorSet(commitResult);
+            var clearedSectorSet = BuildClearedSectorSet(commitResult);
             IReadOnlyList<ILogicSector> clearedDuringResolutionSectors =
                 ResolveClearedDuringResolution(commitResult);
             List<(SectorPrefab sourceSector, SectorPrefab destinationSector, GameObject visual)> pendingTransfers =
-                BuildPendingShipTransfers(commitResult, clearedEndTurnSet);
+                BuildPendingShipTransfers(commitResult, clearedSectorSet);
 
             // Without animation, collision and follower-melee outcomes are played here. With
             // animation, only the follower-melee views are re-bound and no destroy effect runs

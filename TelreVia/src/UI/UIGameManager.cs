@@ -88,10 +88,10 @@ namespace TelreVia.UI
             if (match.DrawOutcome is DrawReason dr)
             {
                 // A stalemate uses its own line instead of the generic draw line.
-                string short_ = dr == DrawReason.Stalemate
+                string drawLine = dr == DrawReason.Stalemate
                     ? T("panel_draw_stalemate")
                     : T("panel_draw_line", DescribeDrawForPanel(dr));
-                string body = T("panel_draw_body", short_);
+                string body = T("panel_draw_body", drawLine);
                 string drawTitle = T("panel_draw_title");
                 ShowMatchEndDebug(drawTitle, body, drawTitle, body);
             }
@@ -210,10 +210,10 @@ namespace TelreVia.UI
             }
             else if (match.DrawOutcome is DrawReason drawReason)
             {
-                string short_ = drawReason == DrawReason.Stalemate
+                string drawLine = drawReason == DrawReason.Stalemate
                     ? T("panel_draw_stalemate")
                     : T("panel_draw_line", DescribeDrawForPanel(drawReason));
-                string popupBody = T("panel_draw_title") + "\n" + short_;
+                string popupBody = T("panel_draw_title") + "\n" + drawLine;
                 _activeMatchEndPopup.ShowDraw(popupBody);
             }
         }
@@ -314,8 +314,8 @@ namespace TelreVia.UI
 
             if (currentSector.GetShipData(out ShipData startShipData))
             {
-                var shipSettings = currentSector.View?.GetSpaceshipVisual();
-                var shipPrefab = shipSettings != null ? shipSettings.GetComponent<ShipUnitPrefab>() : null;
+                var shipVisual = currentSector.View?.GetSpaceshipVisual();
+                var shipPrefab = shipVisual != null ? shipVisual.GetComponent<ShipUnitPrefab>() : null;
                 string shipName = shipPrefab != null ? shipPrefab.ShipName : currentSector.ShipInSector.ToString();
 
                 Faction targetShipFaction = currentSector.ShipFaction;
@@ -351,7 +351,6 @@ namespace TelreVia.UI
                 // AppendCompactDefenseExtras.
                 string integrityLabel = FormatDefenseLabel(startShipData.shiphull, startShipData.shields, 0, startShipData.maxDefense);
 
-                string immaginebene = shipName;
                 List<string> descriptionLines = new List<string>
                 {
                     string.Empty,
@@ -446,7 +445,7 @@ namespace TelreVia.UI
                     descriptionLines.Add(T("panel_exposed_kill"));
                 }
 
-                string immaginedettagli = string.Join("\n", descriptionLines);
+                string shipDescription = string.Join("\n", descriptionLines);
                 string auraStatusLine = string.Empty;
                 // Sector types not listed add no zone line. The start-zone text depends on whether
                 // the ship belongs to the faction whose turn it is.
@@ -485,12 +484,12 @@ namespace TelreVia.UI
                 // other faction value shows nothing.
                 if (targetShipFaction == Faction.Blue)
                 {
-                    panelBlueFaction.UpdateTextsShip(immaginebene, immaginedettagli);
+                    panelBlueFaction.UpdateTextsShip(shipName, shipDescription);
                     panelBlueFaction.UpdateCoordinate(currentSector.CoordinateScacchistica, auraStatusLine);
                 }
                 else if (targetShipFaction == Faction.Red)
                 {
-                    panelRedFaction.UpdateTextsShip(immaginebene, immaginedettagli);
+                    panelRedFaction.UpdateTextsShip(shipName, shipDescription);
                     panelRedFaction.UpdateCoordinate(currentSector.CoordinateScacchistica, auraStatusLine);
                 }
             }

@@ -1135,31 +1135,31 @@ namespace TelreVia.VFX
 
             if (disappearDuration > 0f)
             {
-                float elapsedPrep = 0f;
+                float elapsedDisappear = 0f;
                 // The first 55% of the vanish stretches the ship into a needle, with x going
                 // toward teleportNeedleMinScaleX and y toward teleportMaxScaleY. The rest
                 // collapses both axes to 0.01.
                 float needlePortion = disappearDuration * 0.55f;
-                while (elapsedPrep < disappearDuration)
+                while (elapsedDisappear < disappearDuration)
                 {
                     if (ship == null)
                     {
                         yield break;
                     }
 
-                    elapsedPrep += Time.deltaTime;
+                    elapsedDisappear += Time.deltaTime;
 
                     float scaleX;
                     float scaleY;
-                    if (elapsedPrep <= needlePortion)
+                    if (elapsedDisappear <= needlePortion)
                     {
-                        float t = Mathf.Clamp01(needlePortion > 0f ? elapsedPrep / needlePortion : 1f);
+                        float t = Mathf.Clamp01(needlePortion > 0f ? elapsedDisappear / needlePortion : 1f);
                         scaleX = Mathf.Lerp(1f, teleportNeedleMinScaleX, t);
                         scaleY = Mathf.Lerp(1f, teleportMaxScaleY, t);
                     }
                     else
                     {
-                        float t = Mathf.Clamp01((elapsedPrep - needlePortion) / Mathf.Max(0.0001f, disappearDuration - needlePortion));
+                        float t = Mathf.Clamp01((elapsedDisappear - needlePortion) / Mathf.Max(0.0001f, disappearDuration - needlePortion));
                         scaleX = Mathf.Lerp(teleportNeedleMinScaleX, 0.01f, t);
                         scaleY = Mathf.Lerp(teleportMaxScaleY, 0.01f, t);
                     }
@@ -1192,28 +1192,28 @@ namespace TelreVia.VFX
 
             if (appearDuration > 0f)
             {
-                float elapsedPrep = 0f;
+                float elapsedAppear = 0f;
                 // The first 60% of the appear phase grows from 0.01 past full size to
                 // teleportScaleOvershoot. The remaining 40% settles back to 1.
-                float needlePortion = appearDuration * 0.6f;
-                while (elapsedPrep < appearDuration)
+                float growPortion = appearDuration * 0.6f;
+                while (elapsedAppear < appearDuration)
                 {
                     if (ship == null)
                     {
                         yield break;
                     }
 
-                    elapsedPrep += Time.deltaTime;
+                    elapsedAppear += Time.deltaTime;
 
                     float scale;
-                    if (elapsedPrep <= needlePortion)
+                    if (elapsedAppear <= growPortion)
                     {
-                        float t = Mathf.Clamp01(needlePortion > 0f ? elapsedPrep / needlePortion : 1f);
+                        float t = Mathf.Clamp01(growPortion > 0f ? elapsedAppear / growPortion : 1f);
                         scale = Mathf.Lerp(0.01f, teleportScaleOvershoot, t);
                     }
                     else
                     {
-                        float t = Mathf.Clamp01((elapsedPrep - needlePortion) / Mathf.Max(0.0001f, appearDuration - needlePortion));
+                        float t = Mathf.Clamp01((elapsedAppear - growPortion) / Mathf.Max(0.0001f, appearDuration - growPortion));
                         scale = Mathf.Lerp(teleportScaleOvershoot, 1f, t);
                     }
 
@@ -1704,28 +1704,28 @@ namespace TelreVia.VFX
                 OnMoveStart?.Invoke(shipVisual, MovementAnimationProfile.Teleport, durationSeconds);
 
                 // Phase 1: Disappear
-                float elapsedPrep = 0f;
+                float elapsedDisappear = 0f;
                 float needlePortion = disappearDuration * 0.55f;
-                while (elapsedPrep < disappearDuration)
+                while (elapsedDisappear < disappearDuration)
                 {
                     if (shipVisual == null)
                     {
                         yield break;
                     }
 
-                    elapsedPrep += Time.deltaTime;
+                    elapsedDisappear += Time.deltaTime;
 
                     float scaleX;
                     float scaleY;
-                    if (elapsedPrep <= needlePortion)
+                    if (elapsedDisappear <= needlePortion)
                     {
-                        float t = Mathf.Clamp01(needlePortion > 0f ? elapsedPrep / needlePortion : 1f);
+                        float t = Mathf.Clamp01(needlePortion > 0f ? elapsedDisappear / needlePortion : 1f);
                         scaleX = Mathf.Lerp(1f, teleportNeedleMinScaleX, t);
                         scaleY = Mathf.Lerp(1f, teleportMaxScaleY, t);
                     }
                     else
                     {
-                        float t = Mathf.Clamp01((elapsedPrep - needlePortion) / Mathf.Max(0.0001f, disappearDuration - needlePortion));
+                        float t = Mathf.Clamp01((elapsedDisappear - needlePortion) / Mathf.Max(0.0001f, disappearDuration - needlePortion));
                         scaleX = Mathf.Lerp(teleportNeedleMinScaleX, 0.01f, t);
                         scaleY = Mathf.Lerp(teleportMaxScaleY, 0.01f, t);
                     }
