@@ -192,10 +192,9 @@ namespace TelreVia
         private static bool AttackerIsExposed(MatchCommitContext context)
         {
             // Settore in cui si trova ora il pezzo che s'è mosso/combatte.
-            ILogicSector moved = (context.Result.IsMovement || context.Result.AttackerAdvanced)
+            ILogicSector attacker = (context.Result.IsMovement || context.Result.AttackerAdvanced)
                 ? context.Target
                 : context.Source;
-            ILogicSector attacker = moved;
             // A null or empty sector counts as not exposed.
             return attacker != null
                 && attacker.ShipInSector != ShipType.None

@@ -1847,16 +1847,14 @@ namespace TelreVia.Logic
                         parameters,
                         resolvePhaseContext.HunterHasMotherPressure);
                 }
-                var modeEnemyMotherAlive = resolvePhaseContext.EnemyMotherAlive;
-                var modeMotherPressure = resolvePhaseContext.HunterHasMotherPressure;
                 baseScore += AgentHardRules.GetAssemblingDronePromotionSelectionBoost(
                     isDroneNearPromotionCandidate,
                     hasSafeDroneAdvanceCandidate,
                     droneDistToPromo,
                     nearMax,
-                    modeEnemyMotherAlive,
+                    resolvePhaseContext.EnemyMotherAlive,
                     parameters,
-                    modeMotherPressure);
+                    resolvePhaseContext.HunterHasMotherPressure);
 
                 // `CanDefendOwnMother` on the candidate stores this merged flag, not only the hard
                 // defense capture.

@@ -231,8 +231,7 @@ namespace TelreVia.Logic
                 directory = TelreViaArchivePaths.DefaultDirectory;
             Directory.CreateDirectory(directory);
 
-            string path = Path.Combine(directory, TelreViaArchivePaths.GameFileName(gameIndex1Based));
-            _archiveFilePath = path;
+            _archiveFilePath = Path.Combine(directory, TelreViaArchivePaths.GameFileName(gameIndex1Based));
             FlushToDisk();
             return LastWritePath;
         }

@@ -61,8 +61,7 @@ namespace TelreVia.OllamaAI
                 // The timeout is whole seconds, rounded up and at least 1. For example, 2.3
                 // becomes 3, and 0 or a negative value becomes 1 rather than leaving the request
                 // unlimited.
-                int timeout = Mathf.Max(1, Mathf.CeilToInt(settings.timeoutSeconds));
-                request.timeout = timeout;
+                request.timeout = Mathf.Max(1, Mathf.CeilToInt(settings.timeoutSeconds));
 
                 yield return request.SendWebRequest();
 

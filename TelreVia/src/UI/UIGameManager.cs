@@ -336,15 +336,14 @@ namespace TelreVia.UI
                         ? matchManager.GetPotentialFormationAttackBonus(currentSector)
                         : AttackRules.GetPotentialFormationAttackBonus(currentSector, gridMap);
                 }
-                int teamFormationBonus = committedFormationBonus;
 
                 // The base value uses a team bonus of 0 so the melee label can show the base+team
                 // split. The remote preview never receives a team bonus.
                 int basePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, attackModifier: 0);
-                int effectiveMeleePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, attackModifier: teamFormationBonus);
+                int effectiveMeleePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: false, attackModifier: committedFormationBonus);
                 int effectiveRemotePreview = AttackRules.GetAttackStrength(currentSector, remoteAttack: true, attackModifier: 0);
-                string attackLabel = teamFormationBonus > 0
-                    ? FormatAttackLabel(basePreview, teamFormationBonus, effectiveMeleePreview, startShipData.maxAttack)
+                string attackLabel = committedFormationBonus > 0
+                    ? FormatAttackLabel(basePreview, committedFormationBonus, effectiveMeleePreview, startShipData.maxAttack)
                     : effectiveMeleePreview.ToString();
 
                 // Shown without shared coverage here. The covered value is added separately by

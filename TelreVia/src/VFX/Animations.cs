@@ -1344,7 +1344,7 @@ namespace TelreVia.VFX
                 ShipDestroyPresentation.DestroyWithEffects(endSector, shipVisual, this);
                 // When no ship remains in the destination after the collision, any leftover
                 // visuals on it are cleared.
-                if (endSector.ShipInSector == 0)
+                if (endSector.ShipInSector == ShipType.None)
                 {
                     ShipDestroyPresentation.ClearOrphanedSpaceshipVisuals(endSector, this, true);
                 }

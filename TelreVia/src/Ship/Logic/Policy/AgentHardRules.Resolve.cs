@@ -939,7 +939,7 @@ namespace TelreVia.Ship.Logic.Policy
                 gridMap,
                 enemyPositions,
                 parameters,
-                enemyMotherAlive ? 6 : (int?)null,
+                enemyMotherAlive ? 6 : null,
                 out var promoMove))
             {
                 HardRuleResolveTimings.Acc(resolveTimings, AgentHardRule.DronePromotionApproach, sw);

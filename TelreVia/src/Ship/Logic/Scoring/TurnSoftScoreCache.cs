@@ -143,13 +143,12 @@ namespace TelreVia.Ship.Logic.Scoring
 
         private static void Unpack(long key, out Vector2Int from, out Vector2Int to)
         {
-            long u = key;
             // The mask is required because a key with from.x >= 0 is negative, and >> on long
             // copies the sign bit.
-            int fx = (int)((u >> 48) & 0xFFFF) - 32768;
-            int fy = (int)((u >> 32) & 0xFFFF) - 32768;
-            int tx = (int)((u >> 16) & 0xFFFF) - 32768;
-            int ty = (int)(u & 0xFFFF) - 32768;
+            int fx = (int)((key >> 48) & 0xFFFF) - 32768;
+            int fy = (int)((key >> 32) & 0xFFFF) - 32768;
+            int tx = (int)((key >> 16) & 0xFFFF) - 32768;
+            int ty = (int)(key & 0xFFFF) - 32768;
             from = new Vector2Int(fx, fy);
             to = new Vector2Int(tx, ty);
         }
