@@ -1531,7 +1531,7 @@ namespace TelreVia.Logic
             MatchManager match)
         {
             int FormationBonus(ILogicSector sector) =>
-                match != null && sector != null ? match.GetPotentialFormationAttackBonus(sector) : 0;
+                match != null && sector != null ? match.GetPotentialFormationAttackBonus(sector) : FallbackFormationAttackBonus;
             if (chosen?.Sector == null) return string.Empty;
             if (parameters == null) parameters = ShipLogicAgentParameters.Default;
             var all = new List<AiTurnSelectionDiagFormatter.ShipSnap>(selectionPool != null ? selectionPool.Count : 1);

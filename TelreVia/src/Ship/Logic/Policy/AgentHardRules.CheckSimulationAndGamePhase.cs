@@ -480,12 +480,12 @@ namespace TelreVia.Ship.Logic.Policy
             if (gridMap == null || gridMap.Count == 0)
             {
                 // An empty or null map falls back to the widest band.
-                return 4;
+                return OpeningCenterRingMaxDefault;
             }
 
             int maxRadius = gridMap.Keys.Max(coords => Mathf.Abs(coords.y));
             // Worked values: maxRadius 5 or less gives 2, 6 gives 3, and 7 or more gives 4.
-            return Mathf.Min(4, Mathf.Max(2, maxRadius - 3));
+            return Mathf.Min(OpeningCenterRingMaxDefault, Mathf.Max(OpeningCenterRingMin, maxRadius - 3));
         }
 
         public static bool IsOpeningCentralControlSector(
@@ -501,7 +501,7 @@ namespace TelreVia.Ship.Logic.Policy
             int centerRingMax = GetOpeningCenterRingMax(gridMap);
             // Rings 0 and 1 are never rewarded; the band runs from ring 2 to
             // GetOpeningCenterRingMax.
-            if (ring < 2 || ring > centerRingMax)
+            if (ring < OpeningCenterRingMin || ring > centerRingMax)
             {
                 return false;
             }
@@ -572,7 +572,7 @@ namespace TelreVia.Ship.Logic.Policy
 
             int centerRingMax = GetOpeningCenterRingMax(gridMap);
             int ring = OpeningRadialDistance(destinationSector.AxialCoords);
-            if (ring < 2 || ring > centerRingMax)
+            if (ring < OpeningCenterRingMin || ring > centerRingMax)
             {
                 return 0;
             }

@@ -888,7 +888,7 @@ namespace TelreVia.Ship.Logic.Policy
 
                 // The counter rises before the test and only for occupied enemy sectors, so at
                 // most 8 enemies are simulated. An enemy with no moves still uses up one of the 8.
-                if (++enemiesScanned > 8)
+                if (++enemiesScanned > ImminentCheckMaxEnemies)
                 {
                     break;
                 }
@@ -911,7 +911,7 @@ namespace TelreVia.Ship.Logic.Policy
                     // At most 10 empty destinations per enemy are tried. Together with the 8-enemy
                     // cap this bounds the work to 8 × 10 = 80 simulated grids per call. Checks
                     // that only appear later in the enumeration go unseen.
-                    if (++emptyMovesScanned > 10)
+                    if (++emptyMovesScanned > ImminentCheckMaxMovesPerEnemy)
                     {
                         break;
                     }

@@ -859,7 +859,7 @@ namespace TelreVia.Ship.Logic.Policy
         public static int GetMatePrefilterReachHex(ILogicSector ship)
         {
             // Every ship gets the same reach of 4 hexes, whatever its type.
-            return 4;
+            return MateThreatPrefilterDistance;
         }
     }
 }

@@ -42,10 +42,10 @@ namespace TelreVia.Ship.Logic.Policy
             // near-promotion drones, bombers, or pairs of destroyers and flagships.
             if (EnableMateLethalExecutorOnly)
             {
-                return HasAnyLethalMateThreatNearMother(gridMap, motherCoords, attackingFaction, 4);
+                return HasAnyLethalMateThreatNearMother(gridMap, motherCoords, attackingFaction, MateThreatPrefilterDistance);
             }
 
-            return HasAnyHunterNearMother(gridMap, motherCoords, attackingFaction, 4);
+            return HasAnyHunterNearMother(gridMap, motherCoords, attackingFaction, MateThreatPrefilterDistance);
         }
 
         public static bool HasBomberWithinMatePrefilter(
@@ -72,7 +72,7 @@ namespace TelreVia.Ship.Logic.Policy
 
                 // The radius is fixed at 4 and does not follow the maxDistance passed to the other
                 // prefilters.
-                if (GridCoordinates.HexDistance(sector.AxialCoords, motherCoords) <= 4)
+                if (GridCoordinates.HexDistance(sector.AxialCoords, motherCoords) <= MateThreatPrefilterDistance)
                 {
                     return true;
                 }
@@ -143,7 +143,7 @@ namespace TelreVia.Ship.Logic.Policy
                     // anywhere on the map counts, not only within maxDistance of the mother.
                     // int.MaxValue is the sentinel for no promotion path.
                     if (droneDist != int.MaxValue &&
-                        droneDist <= 2 &&
+                        droneDist <= MateDronePromoMaxDistance &&
                         DroneTeamScoring.HasEnemyFreePromotionChannel(sector, gridMap))
                     {
                         return true;
@@ -216,7 +216,7 @@ namespace TelreVia.Ship.Logic.Policy
             // HasAnyLethalMateThreatNearMother, but with the drone's own faction. Change both
             // together.
             return promoDist != int.MaxValue &&
-                   promoDist <= 2 &&
+                   promoDist <= MateDronePromoMaxDistance &&
                    DroneTeamScoring.HasEnemyFreePromotionChannel(sector, gridMap);
         }
 

@@ -327,7 +327,7 @@ namespace TelreVia.Ship.Logic.Policy
         {
             // This needs 3 or more such ships. For example, 2 outside gives false, however many
             // more wait in the Start Zone.
-            return CountNonDroneOutsideStartZone(gridMap, faction) >= 3;
+            return CountNonDroneOutsideStartZone(gridMap, faction) >= AssemblingMinNonDroneDeveloped;
         }
 
         // Compagno di forza d'attacco vicino: Drone in formazione col leader o altro non-Drone amico entro maxHex.
@@ -335,7 +335,7 @@ namespace TelreVia.Ship.Logic.Policy
             Vector2Int anchorCoords,
             ILogicSector excludeShip,
             IReadOnlyDictionary<Vector2Int, ILogicSector> gridMap,
-            int maxHex = 3)
+            int maxHex = AssemblingCompanionMaxHex)
         {
             // A formation drone is checked first. Only if none is found does it look for a combat
             // ship within maxHex.

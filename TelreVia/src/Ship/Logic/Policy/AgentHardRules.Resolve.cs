@@ -660,7 +660,7 @@ namespace TelreVia.Ship.Logic.Policy
                     gridMap,
                     enemyPositions,
                     parameters,
-                    3,
+                    GeometricWithoutChannelMaxDistance,
                     out var safeForwardDrone,
                     allowGeometricWithoutChannelGate: true))
                 {
@@ -1049,7 +1049,7 @@ namespace TelreVia.Ship.Logic.Policy
                     gridMap,
                     enemyPositions,
                     parameters,
-                    3,
+                    GeometricWithoutChannelMaxDistance,
                     out var skipWinSafeDroneStep,
                     allowGeometricWithoutChannelGate: true))
                 {

@@ -81,7 +81,7 @@ namespace TelreVia.Ship.Logic.Policy
                 // List.Sort is not stable, so the order among equal ranks is not guaranteed.
                 rankedAttacks.Sort((a, b) => a.Rank.CompareTo(b.Rank));
                 // Each probe builds a full simulated grid, and at most eight are tried.
-                int attackProbeCount = Mathf.Min(8, rankedAttacks.Count);
+                int attackProbeCount = Mathf.Min(NeutralizeActionTopK, rankedAttacks.Count);
                 for (int i = 0; i < attackProbeCount; i++)
                 {
                     ILogicSector target = rankedAttacks[i].Sector;
@@ -118,7 +118,7 @@ namespace TelreVia.Ship.Logic.Policy
                 }
 
                 rankedMoves.Sort((a, b) => a.Rank.CompareTo(b.Rank));
-                int moveProbeCount = Mathf.Min(8, rankedMoves.Count);
+                int moveProbeCount = Mathf.Min(NeutralizeActionTopK, rankedMoves.Count);
                 // Created once before the loop and shared by every probe.
                 AllyExposureAfterMoveGuard.BeforeCache beforeCache =
                     AllyExposureAfterMoveGuard.BeforeCache.Create(
@@ -687,7 +687,7 @@ namespace TelreVia.Ship.Logic.Policy
                 gridMap,
                 enemyPositions,
                 parameters,
-                maxSourceDistance: 3,
+                maxSourceDistance: GeometricWithoutChannelMaxDistance,
                 out _,
                 allowGeometricWithoutChannelGate: true);
         }

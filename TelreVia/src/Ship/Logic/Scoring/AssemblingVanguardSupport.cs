@@ -68,7 +68,7 @@ namespace TelreVia.Ship.Logic.Scoring
                     continue;
 
                 // A hunter with any combat ship within 3 hexes does not count as lone.
-                if (HasCombatCompanionWithin(coords, combat, i, 3))
+                if (HasCombatCompanionWithin(coords, combat, i, AgentHardRules.AssemblingCompanionMaxHex))
                     continue;
 
                 if (HasAdjacentAllyDrone(coords, faction, gridMap))

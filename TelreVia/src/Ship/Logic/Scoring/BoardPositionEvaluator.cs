@@ -728,7 +728,7 @@ namespace TelreVia.Ship.Logic.Scoring
                 // The origin scores 4, distance 1 scores 3, distance 2 scores 2, distance 3 scores
                 // 1, and distance 4 or more scores 0.
                 int dist = GridCoordinates.HexDistance(coords, Vector2Int.zero);
-                score += Mathf.Max(0, 4 - dist);
+                score += Mathf.Max(0, ShipLogicAgentScoring.CenterControlMaxDistance - dist);
             }
 
             return score;
