@@ -243,12 +243,8 @@ namespace TelreVia
 
         private void ResolvePendingFormationIntent(SectorPrefab clickedSector)
         {
-            StopSelectionTimer();
-            waitingForDoubleClick = false;
-            pendingDoubleClickIntent = PendingDoubleClickIntent.None;
-
             SectorPrefab firstClick = selectedCellOnFirstClick;
-            selectedCellOnFirstClick = null;
+            CancelPendingSelectionIntent();
 
             // Two clicks on the same sector toggle formation. Clicks on different sectors are
             // replayed one by one.
@@ -271,12 +267,8 @@ namespace TelreVia
 
         private void ResolvePendingAttackIntent(SectorPrefab clickedSector)
         {
-            StopSelectionTimer();
-            waitingForDoubleClick = false;
-            pendingDoubleClickIntent = PendingDoubleClickIntent.None;
-
             SectorPrefab firstClick = selectedCellOnFirstClick;
-            selectedCellOnFirstClick = null;
+            CancelPendingSelectionIntent();
 
             if (firstClick == clickedSector)
             {
