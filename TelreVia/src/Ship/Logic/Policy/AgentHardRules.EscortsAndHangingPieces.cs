@@ -363,8 +363,8 @@ namespace TelreVia.Ship.Logic.Policy
                 contestedSector.SectorTypeZone,
                 contestedSector.CoordinateScacchistica,
                 contestedSector.SurvivalTurnLimit,
-                canAttackOrAttaccabele: true,
-                isTeamSpawn: contestedSector.IsTeamSpawn);
+                contestedSector.CanAttackOrAttaccabele,
+                contestedSector.IsTeamSpawn);
             contestedHypothetical.SetShipState(ShipType.Drone, attackingFaction);
             contestedHypothetical.SetShipData(new ShipData
             {
